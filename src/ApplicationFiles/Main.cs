@@ -6,7 +6,6 @@ using System.Windows.Forms;
 using System.Media;
 using FTD2XX_NET;
 using AS726x_GUI;
-using Communication;
 
 namespace AS726x_iSPI_GUI {
    public class Sensor {

@@ -382,9 +382,9 @@ namespace AS726x_GUI
                     currentDevice = DeviceNames.AS7263;
                     break;
                 case 0x72:
-                    if (cmbDeviceSelect.SelectedItem.ToString().Contains("AS7261n"))
+                    if (cmbDeviceSelect.SelectedItem.ToString().Contains("AS7261N"))
                         currentDevice = DeviceNames.AS7261N;
-                    else if (cmbDeviceSelect.SelectedItem.ToString().Contains("AS7264n"))
+                    else if (cmbDeviceSelect.SelectedItem.ToString().Contains("AS7264N"))
                         currentDevice = DeviceNames.AS7264N;
                     else
                         currentDevice = DeviceNames.AS7261N;
