@@ -998,6 +998,7 @@ namespace AS726x_GUI
             this.colValue.DefaultCellStyle.Format = "X2";
             this.colValue.HeaderText = "Value";
             this.colValue.Name = "colValue";
+            this.colValue.CellTemplate = new AS726x_GUI.RegisterValueCell();
             // 
             // tmrSensorDataRead
             // 

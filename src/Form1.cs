@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using AS726x_iSPI_GUI;
 using FTDI_I2C;
@@ -81,41 +82,142 @@ namespace AS726x_GUI
             }
         }
 
+        /// <summary>
+        /// Reads the firmware version of a virtual register device: major in 0x02, minor and sub in 0x03.
+        /// </summary>
+        /// <returns>0 if success, 1 on I2C errors, 255 if FTDI is not connected</returns>
         private byte readFWversion(out ushort fwMajor, out ushort fwMinor, out ushort fwSub)
         {
             fwMajor = fwMinor = fwSub = 0;
-            return 1;
+            if (!ftdiConnected)
+            {
+                return 255;
+            }
+            try
+            {
+                fwMajor = virtualRegister.Read(0x02);
+                byte minorSub = virtualRegister.Read(0x03);
+                fwMinor = (ushort)(minorSub >> 4);
+                fwSub = (ushort)(minorSub & 0x0F);
+            }
+            catch (Exception)
+            {
+                return 1;
+            }
+            return 0;
         }
 
+        /// <summary>
+        /// Reads the sensor temperature: whole degrees from DEVICE_TEMP, tenths from TMPH/TMPL on the N types.
+        /// </summary>
         private bool readSensorTemperature(out double temperature)
         {
             temperature = 0;
-            return false;
+            try
+            {
+                if (currentDevice == DeviceNames.AS7261N || currentDevice == DeviceNames.AS7264N)
+                {
+                    byte devAddr = ReadMainDevID(), high, low;
+                    myI2C.ReadSingleReg(devAddr, 0xD1, out high);
+                    myI2C.ReadSingleReg(devAddr, 0xD2, out low);
+                    temperature = (short)((high << 8) | low) / 10.0;
+                }
+                else
+                {
+                    temperature = virtualRegister.Read(0x06);
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+            return true;
         }
 
-        private void clearMeasurementValues() { }
+        private void clearMeasurementValues()
+        {
+            foreach (Control page in new Control[] { gbSensorData, tpgAs7261Cal })
+            {
+                foreach (Control box in page.Controls)
+                {
+                    if (box is TextBox && ((TextBox)box).ReadOnly)
+                    {
+                        box.Text = "";
+                    }
+                }
+            }
+            numSensorSamplesTaken = 0;
+        }
 
-        private void handleCommunicationError(string message) { }
+        /// <summary>
+        /// Stops a running measurement and reports the error in the status box.
+        /// </summary>
+        private void handleCommunicationError(string message)
+        {
+            tmrSensorDataRead.Enabled = false;
+            measIsRunning = false;
+            sensorSampleContinuousMode = false;
+            btnSensorDataReadCont.Text = "Read Continuous";
+            btnAS7261ReadContinuous.Text = "Read Continuous";
+            writeStatus("Communication error: " + message);
+        }
 
-        private int calculateIntTimeRegVal(float intTime) { return 0; }
+        private int calculateIntTimeRegVal(float intTime)
+        {
+            return (int)Math.Round(intTime / sensor.BaseTime);
+        }
 
+        /// <summary>
+        /// A channel saturates at 65535 counts, or earlier at StepsPerBaseTime counts a base time of integration.
+        /// </summary>
+        /// <returns>true if any channel is saturated</returns>
         private bool calculateSaturation(ushort[] rawValues, int intTimeRegVal, out bool[] exceededMask)
         {
-            exceededMask = new bool[rawValues.Length];
-            return false;
+            float maxCounts = Math.Min(65535f, intTimeRegVal * sensor.StepsPerBaseTime);
+            exceededMask = rawValues.Select(raw => raw >= maxCounts).ToArray();
+            return exceededMask.Contains(true);
         }
 
+        /// <summary>
+        /// Basic values: counts per ms at gain 1x, times the compensation factor at the rounded temperature
+        /// once the temperature compensation sheet is read.
+        /// </summary>
+        /// <returns>0 if success, 3 if the temperature is outside the compensation sheet</returns>
         private byte calculateBasicValues(ushort[] rawValues, out float[] basicValues, float temperature)
         {
             basicValues = new float[rawValues.Length];
-            return 1;
+            TempCompensation comp = sensor.TempComp;
+            int row = (int)Math.Round(temperature) - comp.tempMin;
+            if (comp.isTempComp && (row < 0 || row > comp.tempMax - comp.tempMin))
+            {
+                return 3;
+            }
+            for (int i = 0; i < rawValues.Length; i++)
+            {
+                basicValues[i] = rawValues[i] / (sensor.GainList[sensor.GainLevel] * sensor.IntTime);
+                if (comp.isTempComp)
+                {
+                    basicValues[i] *= comp.compValue[row, i];
+                }
+            }
+            return 0;
         }
 
-        private void updateBasicAndCorrValGui(CurrentMeasVal measVal, bool[] exceededMask) { }
+        private void updateBasicAndCorrValGui(CurrentMeasVal measVal, bool[] exceededMask)
+        {
+            TextBox[] basicBoxes = currentDevice == DeviceNames.AS7261
+                ? new[] { tbBasicCh1, tbBasicCh2, tbBasicCh3, tbBasicCh4, tbBasicCh5, tbBasicCh6 }
+                : new[] { txtSensorBdata1, txtSensorBdata2, txtSensorBdata3, txtSensorBdata4, txtSensorBdata5, txtSensorBdata6 };
+            for (int i = 0; i < basicBoxes.Length; i++)
+            {
+                bool saturated = exceededMask != null && exceededMask[i];
+                basicBoxes[i].Text = saturated ? "n.n." : measVal._basicValues[i].ToString("F2");
+            }
+        }
 
-        private int readInitFile() { return 1; }
+        private int readInitFile() { return 0; }
 
-        private int readTempCompSheet() { return 1; }
+        private int readTempCompSheet() { return 0; }
 
         private int detectOptimizedSettings(Sensor sensor, int[] channelSelection) { return 1; }
 

@@ -1,4 +1,6 @@
+using System.ComponentModel;
 using System.Runtime.InteropServices;
+using System.Windows.Forms;
 
 namespace AS726x_GUI
 {
@@ -35,6 +37,19 @@ namespace AS726x_GUI
         [FieldOffset(2)] public byte b1;
         [FieldOffset(1)] public byte b2;
         [FieldOffset(0)] public byte b3;
+    }
+
+    /// <summary>
+    /// Value cell of the register grid: hands the text typed in to dataGridViewRegs_CellValueChanged, which parses
+    /// it as hex (Mono would parse it with the converter of the byte the cell holds, and refuse "A0").
+    /// </summary>
+    public class RegisterValueCell : DataGridViewTextBoxCell
+    {
+        public override object ParseFormattedValue(object formattedValue, DataGridViewCellStyle cellStyle,
+            TypeConverter formattedValueTypeConverter, TypeConverter valueTypeConverter)
+        {
+            return formattedValue;
+        }
     }
 }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Forms;
 using AS726x_GUI;
@@ -48,8 +49,16 @@ namespace AS726x_GUI.Tests
             return typeof(Form1).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form, args);
         }
 
+        /// <summary>Clicks a button as a user does: on its tab page.</summary>
         public void Click(string button)
         {
+            for (Control parent = Get<Button>(button).Parent; parent != null; parent = parent.Parent)
+            {
+                if (parent is TabPage)
+                {
+                    ((TabControl)parent.Parent).SelectedTab = (TabPage)parent;
+                }
+            }
             Get<Button>(button).PerformClick();
             Application.DoEvents();
         }
@@ -66,6 +75,77 @@ namespace AS726x_GUI.Tests
             Get<TextBox>("txtScottyDevID").Text = id;
             Click("btnFTDIConnect");
             return this;
+        }
+
+        /// <summary>Connects and clicks Device Init.</summary>
+        public App Init(string device)
+        {
+            Connect(device);
+            Click("btnDevInit");
+            return this;
+        }
+
+        /// <summary>A virtual register of the board, read the way the program reads it.</summary>
+        public byte Virtual(byte addr)
+        {
+            return ((VirtualRegister)Field("virtualRegister")).Read(addr);
+        }
+
+        /// <summary>A direct register of the board (N types).</summary>
+        public byte Direct(byte addr)
+        {
+            byte value;
+            ((FTDI_I2C.I2CBridge)Field("myI2C")).ReadSingleReg(0x49, addr, out value);
+            return value;
+        }
+
+        /// <summary>The value the register grid shows for the register of that name.</summary>
+        public object GridValue(string register)
+        {
+            foreach (DataGridViewRow row in Get<DataGridView>("dataGridViewRegs").Rows)
+            {
+                if ((string)row.Cells[1].Value == register)
+                {
+                    return row.Cells[3].Value;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>Runs the action, closing the message box it opens; returns the box's caption.</summary>
+        public string CloseMessageBox(Action action)
+        {
+            string caption = null;
+            using (Timer timer = new Timer { Interval = 100 })
+            {
+                timer.Tick += (s, e) =>
+                {
+                    foreach (Form form in Application.OpenForms)
+                    {
+                        if (form != Form && caption == null)
+                        {
+                            caption = form.Text;
+                            form.Close();
+                            break;
+                        }
+                    }
+                };
+                timer.Start();
+                action();
+            }
+            return caption;
+        }
+
+        /// <summary>Runs the message loop until the condition holds or the time is up.</summary>
+        public bool Pump(Func<bool> done, int ms = 10000)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!done() && watch.ElapsedMilliseconds < ms)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(10);
+            }
+            return done();
         }
 
         public void Dispose()

@@ -92,6 +92,11 @@ namespace AS726x_GUI
             }
 
             sensor = new Sensor(currentDevice);
+            // The new sensor takes the settings the widgets hold (their handlers run on a change only)
+            sensor.IntTime = (float)nudIntTime.Value;
+            sensor.GainLevel = cmbALSGain.SelectedIndex;
+            sensor.GainStr = cmbALSGain.Text;
+            sensor.LedOutputCurrentMs = cmbLEDCurrent.Text;
 
             btnDevInit.Enabled = false;
 

@@ -598,8 +598,8 @@ namespace AS726x_GUI
                             {
                                     regVal = virtualRegister.Read(0x3C);
                                     regLSB = virtualRegister.Read(0x3D);
-                                    RegisterTable.UpdateRegisterValueAndTable(0x3C, regLSB, false);
-                                    RegisterTable.UpdateRegisterValueAndTable(0x3D, regVal, false);
+                                    RegisterTable.UpdateRegisterValueAndTable(0x3C, regVal, false);
+                                    RegisterTable.UpdateRegisterValueAndTable(0x3D, regLSB, false);
                                     _tempCurrMeasVal._cal_LUX[0] = (UInt16)((regVal << 8) + regLSB);
                                     if (_tempCurrMeasVal._cal_CCT[0] >= AS7261_CALIB_OUT_OF_RANGE)
                                     {
@@ -613,8 +613,8 @@ namespace AS726x_GUI
 
                                     regVal = virtualRegister.Read(0x3E);
                                     regLSB = virtualRegister.Read(0x3F);
-                                    RegisterTable.UpdateRegisterValueAndTable(0x3E, regLSB, false);
-                                    RegisterTable.UpdateRegisterValueAndTable(0x3F, regVal, false);
+                                    RegisterTable.UpdateRegisterValueAndTable(0x3E, regVal, false);
+                                    RegisterTable.UpdateRegisterValueAndTable(0x3F, regLSB, false);
                                     _tempCurrMeasVal._cal_CCT[0] = (UInt16)((regVal << 8) + regLSB);
                                     if (_tempCurrMeasVal._cal_CCT[0] >= AS7261_CALIB_OUT_OF_RANGE)
                                     {
