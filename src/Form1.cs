@@ -243,11 +243,5 @@ namespace AS726x_GUI
             ntu = double.NaN;
             return false;
         }
-
-        private void cbxLineGraph_CheckedChanged(object sender, EventArgs e) { }
-
-        private void cbxSpectrum_CheckedChanged(object sender, EventArgs e) { }
-
-        private void cbxColorSpaceAs7261_CheckedChanged(object sender, EventArgs e) { }
     }
 }

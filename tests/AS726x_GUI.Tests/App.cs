@@ -49,17 +49,23 @@ namespace AS726x_GUI.Tests
             return typeof(Form1).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Form, args);
         }
 
-        /// <summary>Clicks a button as a user does: on its tab page.</summary>
-        public void Click(string button)
+        /// <summary>The control, with its tab page brought to the front.</summary>
+        public T Shown<T>(string name) where T : Control
         {
-            for (Control parent = Get<Button>(button).Parent; parent != null; parent = parent.Parent)
+            for (Control parent = Get<T>(name).Parent; parent != null; parent = parent.Parent)
             {
                 if (parent is TabPage)
                 {
                     ((TabControl)parent.Parent).SelectedTab = (TabPage)parent;
                 }
             }
-            Get<Button>(button).PerformClick();
+            return Get<T>(name);
+        }
+
+        /// <summary>Clicks a button as a user does: on its tab page.</summary>
+        public void Click(string button)
+        {
+            Shown<Button>(button).PerformClick();
             Application.DoEvents();
         }
 
