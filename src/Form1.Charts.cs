@@ -15,7 +15,7 @@ namespace AS726x_GUI
             {
                 return;
             }
-            Label[] channels = { lblCh1, lblCh2, lblCh3, lblCh4, lblCh5, lblCh6 };
+            Label[] channels = ChannelLabels;
             chartLineGraph.Series.Clear();
             for (int ch = 0; ch < channels.Length; ch++)
             {
@@ -36,7 +36,7 @@ namespace AS726x_GUI
             {
                 return;
             }
-            Label[] channels = { lblCh1, lblCh2, lblCh3, lblCh4, lblCh5, lblCh6 };
+            Label[] channels = ChannelLabels;
             chartSpectrum.Series.Clear();
             for (int ch = 0; ch < channels.Length; ch++)
             {

@@ -164,6 +164,7 @@ namespace AS726x_GUI
             this.lblI2CByteCount = new System.Windows.Forms.Label();
             this.txtI2CByteCount = new System.Windows.Forms.TextBox();
             this.tpgCoefficients = new System.Windows.Forms.TabPage();
+            this.dgvCoefficients = new System.Windows.Forms.DataGridView();
             this.tpgFwUpdate = new System.Windows.Forms.TabPage();
             this.lblFWversionTitle = new System.Windows.Forms.Label();
             this.lFWversion = new System.Windows.Forms.Label();
@@ -178,6 +179,9 @@ namespace AS726x_GUI
             this.colName = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this.colMode = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this.colValue = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            this.colChannel = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            this.colBlackRef = new System.Windows.Forms.DataGridViewTextBoxColumn();
+            this.colWhiteRef = new System.Windows.Forms.DataGridViewTextBoxColumn();
             this.tmrSensorDataRead = new System.Windows.Forms.Timer(this.components);
             this.saveFileDialog1 = new System.Windows.Forms.SaveFileDialog();
             this.tabCtrlMainProgram.SuspendLayout();
@@ -196,6 +200,7 @@ namespace AS726x_GUI
             this.tpgCharts.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.nudIntTime)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridViewRegs)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.dgvCoefficients)).BeginInit();
             this.SuspendLayout();
             this.cmbDeviceSelect.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
             this.cmbDeviceSelect.Items.AddRange(new object[] {
@@ -337,6 +342,7 @@ namespace AS726x_GUI
             this.cbxCh1.Location = new System.Drawing.Point(10, 40);
             this.cbxCh1.Name = "cbxCh1";
             this.cbxCh1.Size = new System.Drawing.Size(55, 20);
+            this.cbxCh1.CheckedChanged += new System.EventHandler(this.cbxCh_CheckedChanged);
             this.lblCh1.Text = "Ch1";
             this.lblCh1.Location = new System.Drawing.Point(70, 43);
             this.lblCh1.Name = "lblCh1";
@@ -357,6 +363,7 @@ namespace AS726x_GUI
             this.cbxCh2.Location = new System.Drawing.Point(10, 68);
             this.cbxCh2.Name = "cbxCh2";
             this.cbxCh2.Size = new System.Drawing.Size(55, 20);
+            this.cbxCh2.CheckedChanged += new System.EventHandler(this.cbxCh_CheckedChanged);
             this.lblCh2.Text = "Ch2";
             this.lblCh2.Location = new System.Drawing.Point(70, 71);
             this.lblCh2.Name = "lblCh2";
@@ -377,6 +384,7 @@ namespace AS726x_GUI
             this.cbxCh3.Location = new System.Drawing.Point(10, 96);
             this.cbxCh3.Name = "cbxCh3";
             this.cbxCh3.Size = new System.Drawing.Size(55, 20);
+            this.cbxCh3.CheckedChanged += new System.EventHandler(this.cbxCh_CheckedChanged);
             this.lblCh3.Text = "Ch3";
             this.lblCh3.Location = new System.Drawing.Point(70, 99);
             this.lblCh3.Name = "lblCh3";
@@ -397,6 +405,7 @@ namespace AS726x_GUI
             this.cbxCh4.Location = new System.Drawing.Point(10, 124);
             this.cbxCh4.Name = "cbxCh4";
             this.cbxCh4.Size = new System.Drawing.Size(55, 20);
+            this.cbxCh4.CheckedChanged += new System.EventHandler(this.cbxCh_CheckedChanged);
             this.lblCh4.Text = "Ch4";
             this.lblCh4.Location = new System.Drawing.Point(70, 127);
             this.lblCh4.Name = "lblCh4";
@@ -417,6 +426,7 @@ namespace AS726x_GUI
             this.cbxCh5.Location = new System.Drawing.Point(10, 152);
             this.cbxCh5.Name = "cbxCh5";
             this.cbxCh5.Size = new System.Drawing.Size(55, 20);
+            this.cbxCh5.CheckedChanged += new System.EventHandler(this.cbxCh_CheckedChanged);
             this.lblCh5.Text = "Ch5";
             this.lblCh5.Location = new System.Drawing.Point(70, 155);
             this.lblCh5.Name = "lblCh5";
@@ -437,6 +447,7 @@ namespace AS726x_GUI
             this.cbxCh6.Location = new System.Drawing.Point(10, 180);
             this.cbxCh6.Name = "cbxCh6";
             this.cbxCh6.Size = new System.Drawing.Size(55, 20);
+            this.cbxCh6.CheckedChanged += new System.EventHandler(this.cbxCh_CheckedChanged);
             this.lblCh6.Text = "Ch6";
             this.lblCh6.Location = new System.Drawing.Point(70, 183);
             this.lblCh6.Name = "lblCh6";
@@ -978,9 +989,19 @@ namespace AS726x_GUI
             this.txtI2CByteCount.Location = new System.Drawing.Point(700, 97);
             this.txtI2CByteCount.Name = "txtI2CByteCount";
             this.txtI2CByteCount.Size = new System.Drawing.Size(40, 20);
+            this.tpgCoefficients.Controls.Add(this.dgvCoefficients);
             this.tpgCoefficients.Text = "Coefficients";
             this.tpgCoefficients.Name = "tpgCoefficients";
             this.tpgCoefficients.UseVisualStyleBackColor = true;
+            this.dgvCoefficients.Columns.AddRange(new System.Windows.Forms.DataGridViewColumn[] {
+            this.colChannel, this.colBlackRef, this.colWhiteRef});
+            this.dgvCoefficients.AllowUserToAddRows = false;
+            this.dgvCoefficients.AllowUserToDeleteRows = false;
+            this.dgvCoefficients.RowHeadersVisible = false;
+            this.dgvCoefficients.ReadOnly = true;
+            this.dgvCoefficients.Location = new System.Drawing.Point(6, 6);
+            this.dgvCoefficients.Name = "dgvCoefficients";
+            this.dgvCoefficients.Size = new System.Drawing.Size(450, 200);
             this.tpgFwUpdate.Controls.Add(this.lFWversion);
             this.tpgFwUpdate.Controls.Add(this.lblFWversionTitle);
             this.tpgFwUpdate.Text = "Firmware";
@@ -1057,6 +1078,15 @@ namespace AS726x_GUI
             this.colValue.HeaderText = "Value";
             this.colValue.Name = "colValue";
             this.colValue.CellTemplate = new AS726x_GUI.RegisterValueCell();
+            this.colChannel.HeaderText = "Channel";
+            this.colChannel.Name = "colChannel";
+            this.colChannel.ReadOnly = true;
+            this.colBlackRef.HeaderText = "Black reference";
+            this.colBlackRef.Name = "colBlackRef";
+            this.colBlackRef.ReadOnly = true;
+            this.colWhiteRef.HeaderText = "White reference";
+            this.colWhiteRef.Name = "colWhiteRef";
+            this.colWhiteRef.ReadOnly = true;
             // 
             // tmrSensorDataRead
             // 
@@ -1112,6 +1142,7 @@ namespace AS726x_GUI
             this.tabCtrlMainProgram.ResumeLayout(false);
             ((System.ComponentModel.ISupportInitialize)(this.nudIntTime)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridViewRegs)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.dgvCoefficients)).EndInit();
             this.ResumeLayout(false);
             this.PerformLayout();
         }
@@ -1264,6 +1295,7 @@ namespace AS726x_GUI
         private System.Windows.Forms.Label lblI2CByteCount;
         private System.Windows.Forms.TextBox txtI2CByteCount;
         private System.Windows.Forms.TabPage tpgCoefficients;
+        private System.Windows.Forms.DataGridView dgvCoefficients;
         private System.Windows.Forms.TabPage tpgFwUpdate;
         private System.Windows.Forms.Label lblFWversionTitle;
         private System.Windows.Forms.Label lFWversion;
@@ -1278,6 +1310,9 @@ namespace AS726x_GUI
         private System.Windows.Forms.DataGridViewTextBoxColumn colName;
         private System.Windows.Forms.DataGridViewTextBoxColumn colMode;
         private System.Windows.Forms.DataGridViewTextBoxColumn colValue;
+        private System.Windows.Forms.DataGridViewTextBoxColumn colChannel;
+        private System.Windows.Forms.DataGridViewTextBoxColumn colBlackRef;
+        private System.Windows.Forms.DataGridViewTextBoxColumn colWhiteRef;
         private System.Windows.Forms.Timer tmrSensorDataRead;
         private System.Windows.Forms.SaveFileDialog saveFileDialog1;
     }

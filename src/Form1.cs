@@ -215,14 +215,6 @@ namespace AS726x_GUI
             }
         }
 
-        private int readInitFile() { return 0; }
-
-        private int readTempCompSheet() { return 0; }
-
-        private int detectOptimizedSettings(Sensor sensor, int[] channelSelection) { return 1; }
-
-        private void initDgvCoefficients() { }
-
         private bool initIoExpander(out string fwVersion)
         {
             fwVersion = "";

@@ -196,6 +196,7 @@ namespace AS726x_GUI
                             System.Windows.Forms.MessageBoxIcon.Error);
                         // Exit the program because it cannot work with this firmware version
                         System.Windows.Forms.Application.Exit();
+                        return;
                     }
                 }
             
