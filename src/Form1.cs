@@ -208,32 +208,18 @@ namespace AS726x_GUI
             TextBox[] basicBoxes = currentDevice == DeviceNames.AS7261
                 ? new[] { tbBasicCh1, tbBasicCh2, tbBasicCh3, tbBasicCh4, tbBasicCh5, tbBasicCh6 }
                 : new[] { txtSensorBdata1, txtSensorBdata2, txtSensorBdata3, txtSensorBdata4, txtSensorBdata5, txtSensorBdata6 };
+            TextBox[] corrBoxes = currentDevice == DeviceNames.AS7261
+                ? new[] { tbCorrCh1, tbCorrCh2, tbCorrCh3, tbCorrCh4, tbCorrCh5, tbCorrCh6 }
+                : new[] { txtSensorCorrData1, txtSensorCorrData2, txtSensorCorrData3, txtSensorCorrData4, txtSensorCorrData5, txtSensorCorrData6 };
             for (int i = 0; i < basicBoxes.Length; i++)
             {
                 bool saturated = exceededMask != null && exceededMask[i];
                 basicBoxes[i].Text = saturated ? "n.n." : measVal._basicValues[i].ToString("F2");
+                if (measVal._correctedValues != null)
+                {
+                    corrBoxes[i].Text = saturated ? "n.n." : measVal._correctedValues[i].ToString("F3");
+                }
             }
-        }
-
-        private bool initIoExpander(out string fwVersion)
-        {
-            fwVersion = "";
-            return false;
-        }
-
-        private void initialize_GUI(bool enable) { }
-
-        private void btnExtTempSensorRefresh_Click(object sender, EventArgs e) { }
-
-        private void calculateCorrValues(float[] basicValues, out float[] correctedValues)
-        {
-            correctedValues = new float[basicValues.Length];
-        }
-
-        private bool calculateNtu(float value, out double ntu)
-        {
-            ntu = double.NaN;
-            return false;
         }
     }
 }

@@ -4,6 +4,8 @@
 //   AS726X_LIGHT   a;b;c;d;e;f  counts per ms at gain 1x for channels 1..6 (default 10;20;30;40;50;60)
 //   AS726X_TEMP    temperature in degrees C (default 25)
 //   AS726X_FW      firmware version major.minor.sub (default 12.0.0)
+//   AS726X_AQUASENSOR  1: the board carries the AquaSensor IO expander at 0x20 (default 0)
+//   AS726X_EXT_TEMP    the expander's external temperature in degrees C (default 25)
 using System;
 using System.Globalization;
 using System.Linq;
@@ -244,6 +246,37 @@ namespace FTD2XX_NET
                 converting = true;
                 conversionStarted = DateTime.Now;
                 reg[0xF8] = 0;
+            }
+        }
+    }
+
+    /// <summary>The AquaSensor IO expander: 0x00..0x02 firmware version, 0x03 LED select,
+    /// 0x04/0x05 external temperature x 10, signed, high byte first.</summary>
+    internal class IoExpander : I2CDevice
+    {
+        public const int Address = 0x20;
+        private readonly short tenths = (short)Math.Round(SensorBoard.Number(SensorBoard.Setting("AS726X_EXT_TEMP", "25")) * 10);
+        private byte ledSelect;
+
+        public override byte Read(byte addr)
+        {
+            switch (addr)
+            {
+                case 0x00: return 1;
+                case 0x01: return 2;
+                case 0x02: return 0;
+                case 0x03: return ledSelect;
+                case 0x04: return (byte)(tenths >> 8);
+                case 0x05: return (byte)tenths;
+            }
+            return 0xFF;
+        }
+
+        public override void Write(byte addr, byte value)
+        {
+            if (addr == 0x03)
+            {
+                ledSelect = value;
             }
         }
     }

@@ -1,7 +1,8 @@
 // STAND-IN for FTDI's closed FTD2XX_NET library (not served by any registry, and it needs a cable and a sensor
 // board, which are devices). It simulates one C232HM-DDHSL-0 USB-to-I2C cable: the MPSSE commands that
 // FTDI_I2C.I2CBridge writes are decoded into I2C transactions on a bus that carries a simulated AS726x sensor
-// board (Board.cs). Only the members that I2CBridge calls are here.
+// board (Board.cs), and with AS726X_AQUASENSOR=1 the AquaSensor IO expander. Only the members that I2CBridge calls
+// are here.
 using System;
 using System.Collections.Generic;
 
@@ -189,6 +190,10 @@ namespace FTD2XX_NET
         public I2CBus()
         {
             devices[SensorBoard.Address] = board;
+            if (SensorBoard.Setting("AS726X_AQUASENSOR", "0") == "1")
+            {
+                devices[IoExpander.Address] = new IoExpander();
+            }
         }
 
         public void SetPins(bool newScl, bool newSda)

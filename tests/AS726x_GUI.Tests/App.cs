@@ -12,19 +12,16 @@ namespace AS726x_GUI.Tests
     /// <summary>The program's main window as Program starts it, on the stand-in board the settings describe.</summary>
     internal sealed class App : IDisposable
     {
-        private static readonly string[] Settings = { "AS726X_SENSOR", "AS726X_LIGHT", "AS726X_TEMP", "AS726X_FW", "AS726X_AQUASENSOR", "AS726X_EXT_TEMP" };
         public readonly Form1 Form;
 
-        public App(string sensor = "AS7262", string light = null, string fw = null, string temp = null)
+        public App(string sensor = "AS7262", string light = null, string fw = null, string temp = null, string extTemp = null, bool aquaSensor = false)
         {
-            foreach (string name in Settings)
-            {
-                Environment.SetEnvironmentVariable(name, null);
-            }
             Environment.SetEnvironmentVariable("AS726X_SENSOR", sensor);
             Environment.SetEnvironmentVariable("AS726X_LIGHT", light);
             Environment.SetEnvironmentVariable("AS726X_FW", fw);
             Environment.SetEnvironmentVariable("AS726X_TEMP", temp);
+            Environment.SetEnvironmentVariable("AS726X_EXT_TEMP", extTemp);
+            Environment.SetEnvironmentVariable("AS726X_AQUASENSOR", aquaSensor ? "1" : null);
             Form = new Form1();
             Form.Show();
         }
@@ -97,11 +94,11 @@ namespace AS726x_GUI.Tests
             return ((VirtualRegister)Field("virtualRegister")).Read(addr);
         }
 
-        /// <summary>A direct register of the board (N types).</summary>
-        public byte Direct(byte addr)
+        /// <summary>A direct register of the board (N types), or of the device at that I2C address.</summary>
+        public byte Direct(byte addr, byte device = 0x49)
         {
             byte value;
-            ((FTDI_I2C.I2CBridge)Field("myI2C")).ReadSingleReg(0x49, addr, out value);
+            ((FTDI_I2C.I2CBridge)Field("myI2C")).ReadSingleReg(device, addr, out value);
             return value;
         }
 
