@@ -109,6 +109,7 @@ namespace AS726x_GUI
             this.lblLogFile = new System.Windows.Forms.Label();
             this.txtLogFilePath = new System.Windows.Forms.TextBox();
             this.btnOpenLogFile = new System.Windows.Forms.Button();
+            this.btnSaveLogFile = new System.Windows.Forms.Button();
             this.gbxLedControl = new System.Windows.Forms.GroupBox();
             this.rbLedOff = new System.Windows.Forms.RadioButton();
             this.rbLed1 = new System.Windows.Forms.RadioButton();
@@ -573,6 +574,7 @@ namespace AS726x_GUI
             this.lblSaturation.Name = "lblSaturation";
             this.lblSaturation.Size = new System.Drawing.Size(480, 15);
             this.gbSettings.Controls.Add(this.gbxLedControl);
+            this.gbSettings.Controls.Add(this.btnSaveLogFile);
             this.gbSettings.Controls.Add(this.btnOpenLogFile);
             this.gbSettings.Controls.Add(this.txtLogFilePath);
             this.gbSettings.Controls.Add(this.lblLogFile);
@@ -726,6 +728,11 @@ namespace AS726x_GUI
             this.btnOpenLogFile.Name = "btnOpenLogFile";
             this.btnOpenLogFile.Size = new System.Drawing.Size(70, 23);
             this.btnOpenLogFile.Click += new System.EventHandler(this.btnOpenLogFile_Click);
+            this.btnSaveLogFile.Text = "Save log";
+            this.btnSaveLogFile.Location = new System.Drawing.Point(345, 335);
+            this.btnSaveLogFile.Name = "btnSaveLogFile";
+            this.btnSaveLogFile.Size = new System.Drawing.Size(70, 23);
+            this.btnSaveLogFile.Click += new System.EventHandler(this.btnSaveLogFile_Click);
             this.gbxLedControl.Controls.Add(this.rbLedNir90);
             this.gbxLedControl.Controls.Add(this.rbLedVis90);
             this.gbxLedControl.Controls.Add(this.rbLed2);
@@ -1367,6 +1374,7 @@ namespace AS726x_GUI
         private System.Windows.Forms.Label lblLogFile;
         private System.Windows.Forms.TextBox txtLogFilePath;
         private System.Windows.Forms.Button btnOpenLogFile;
+        private System.Windows.Forms.Button btnSaveLogFile;
         private System.Windows.Forms.GroupBox gbxLedControl;
         private System.Windows.Forms.RadioButton rbLedOff;
         private System.Windows.Forms.RadioButton rbLed1;

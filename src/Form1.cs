@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using AS726x_iSPI_GUI;
@@ -71,6 +72,28 @@ namespace AS726x_GUI
             {
                 myI2C.Disconnect();
                 writeStatus("Connection failed: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Writes the header and the samples collected since the log was opened to its file and ends logging.
+        /// </summary>
+        private void btnSaveLogFile_Click(object sender, EventArgs e)
+        {
+            if (!logSamples)
+            {
+                writeStatus("No log file opened: open one before measuring");
+                return;
+            }
+            try
+            {
+                File.WriteAllLines(txtLogFilePath.Text, sensorDataSamples);
+                logSamples = false;
+                writeStatus("Log saved to " + txtLogFilePath.Text + ": " + (sensorDataSamples.Count - 1) + " samples");
+            }
+            catch (Exception ex)
+            {
+                writeStatus("Cannot save the log: " + ex.Message);
             }
         }
 

@@ -118,6 +118,21 @@ namespace AS726x_GUI.Tests
         /// <summary>Runs the action, closing the message box it opens; returns the box's caption.</summary>
         public string CloseMessageBox(Action action)
         {
+            return Answer(action, dialog => dialog.Close());
+        }
+
+        /// <summary>Runs the action, typing the path into the file dialog it opens and accepting it.</summary>
+        public void AnswerFileDialog(string path, Action action)
+        {
+            Answer(action, dialog =>
+            {
+                dialog.ActiveControl.Text = path;
+                dialog.AcceptButton.PerformClick();
+            });
+        }
+
+        private string Answer(Action action, Action<Form> answer)
+        {
             string caption = null;
             using (Timer timer = new Timer { Interval = 100 })
             {
@@ -128,7 +143,7 @@ namespace AS726x_GUI.Tests
                         if (form != Form && caption == null)
                         {
                             caption = form.Text;
-                            form.Close();
+                            answer(form);
                             break;
                         }
                     }
