@@ -52,6 +52,19 @@ namespace AS726x_GUI.Tests
         }
 
         [Fact]
+        public void CalibratedValuesOutOfRangeAreMarked()
+        {
+            // x 0.5, y 0.18: McCamy's CCT is far beyond the 16-bit register
+            using (App app = new App("AS7261", "50;18;32;1;1;1").Init("AS7261"))
+            {
+                app.Click("btnAS7261ReadOnce");
+                Assert.Equal("n.n.", app.Text("tbCalCCT"));
+                Assert.True(app.Get<Label>("lblCalibDataOutOfRange").Visible);
+                Assert.Equal(System.Drawing.Color.Red, app.Get<Label>("lblCalibDataOutOfRange").ForeColor);
+            }
+        }
+
+        [Fact]
         public void SaturatedChannelsShowNotANumber()
         {
             using (App app = new App("AS7261", "40;50;30;5;1;900").Init("AS7261"))
@@ -106,6 +119,18 @@ namespace AS726x_GUI.Tests
                 Assert.Equal("Pause", app.Text("btnSensorDataReadCont"));
                 Assert.True(app.Pump(() => app.Text("btnSensorDataReadCont") == "Read Continuous"));
                 Assert.Equal("3", app.Text("txtSampleNumber"));
+            }
+        }
+
+        [Fact]
+        public void UnpluggingTheCableStopsAContinuousMeasurement()
+        {
+            using (App app = new App("AS7262").Init("AS7262"))
+            {
+                app.Click("btnSensorDataReadCont");
+                ((FTDI_I2C.I2CBridge)app.Field("myI2C")).Disconnect();
+                Assert.True(app.Pump(() => app.Text("btnSensorDataReadCont") == "Read Continuous"));
+                Assert.Contains("Communication error: ", app.Status);
             }
         }
 
