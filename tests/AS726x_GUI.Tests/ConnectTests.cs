@@ -1,18 +1,22 @@
-using AS726x_GUI;
+using System.Windows.Forms;
 using Xunit;
 
 namespace AS726x_GUI.Tests
 {
     public class ConnectTests
     {
-        [Fact]
-        public void ConnectReportsTheBoard()
+        [Theory]
+        [InlineData("AS7264N", "AS7264N", DeviceNames.AS7264N)] // CHIP_ID, the name chosen tells the N types apart
+        [InlineData("AS7263", "AS7262", DeviceNames.AS7263)]    // HW_VERSION names the virtual types, whatever was chosen
+        public void ConnectDetectsTheDeviceType(string board, string chosen, DeviceNames detected)
         {
-            using (App app = new App("AS7262").Connect("AS7262"))
+            using (App app = new App(board).Connect(chosen))
             {
                 Assert.True((bool)app.Field("ftdiConnected"));
-                Assert.Contains("connected, device: AS7262", app.Status);
-                Assert.True(app.Get<System.Windows.Forms.Button>("btnDevInit").Enabled);
+                Assert.Contains("FTDI device connected, device: " + detected, app.Status);
+                Assert.Equal(detected, app.Field("currentDevice"));
+                Assert.Equal(detected.ToString(), app.Get<ComboBox>("cmbDeviceSelect").SelectedItem);
+                Assert.True(app.Get<Button>("btnDevInit").Enabled);
             }
         }
 
@@ -23,18 +27,6 @@ namespace AS726x_GUI.Tests
             {
                 Assert.False((bool)app.Field("ftdiConnected"));
                 Assert.Contains("no i2c acknowledge", app.Status);
-            }
-        }
-
-        [Theory]
-        [InlineData("AS7264N", "AS7264N", DeviceNames.AS7264N)] // CHIP_ID, the name chosen tells the N types apart
-        [InlineData("AS7263", "AS7262", DeviceNames.AS7263)]    // HW_VERSION names the virtual types, whatever was chosen
-        public void ConnectDetectsTheDeviceType(string board, string chosen, DeviceNames detected)
-        {
-            using (App app = new App(board).Connect(chosen))
-            {
-                Assert.Equal(detected, app.Field("currentDevice"));
-                Assert.Equal(detected.ToString(), app.Get<System.Windows.Forms.ComboBox>("cmbDeviceSelect").SelectedItem);
             }
         }
     }
