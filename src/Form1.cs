@@ -159,7 +159,7 @@ namespace AS726x_GUI
 
         private void clearMeasurementValues()
         {
-            foreach (Control page in new Control[] { gbSensorData, tpgAs7261Cal })
+            foreach (Control page in new Control[] { gbSensorData, panCorrData, tpgAs7261Cal, panCorrDataAS7261 })
             {
                 foreach (Control box in page.Controls)
                 {
