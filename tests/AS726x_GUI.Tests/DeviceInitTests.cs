@@ -35,6 +35,20 @@ namespace AS726x_GUI.Tests
         }
 
         [Fact]
+        public void ResetAfterAnEarlierErrorIsReportedAsSuccessful()
+        {
+            using (App app = new App("AS7264N").Init("AS7264N"))
+            {
+                app.Get<TextBox>("txtScottyDevID").Text = "48"; // a typo: nobody answers there
+                app.Get<ComboBox>("cmbALSGain").SelectedIndex = 2;
+                Assert.Contains("An error occurred during setting gain", app.Status);
+                app.Get<TextBox>("txtScottyDevID").Text = "49";
+                Assert.Null(app.CloseMessageBox(() => app.Click("btnDevInit")));
+                Assert.DoesNotContain("Device init unsuccessfully", app.Status);
+            }
+        }
+
+        [Fact]
         public void FirmwareBelowElevenEndsTheProgram()
         {
             using (App app = new App("AS7262", fw: "10.0.0").Connect("AS7262"))

@@ -75,6 +75,7 @@ namespace AS726x_GUI
         private void btnDevInit_Click(object sender, EventArgs e)
         {
             byte errCnt = 0;
+            int statusStart = rtbStatus.Text.Length;
             writeStatus("Device initialization started");
 
             // Clear signalling variables
@@ -186,7 +187,7 @@ namespace AS726x_GUI
                     }
 
                     // Check firmware version of the connected sensor board, update is needed for working with this software
-                    if (sensor.FwMajor < 11)
+                    if (status == 0 && sensor.FwMajor < 11)
                     {
                         MessageBox.Show(
                             "The firmware version of the connected sensor board is not compatible with the software. Please update the firmware to version v11.x.x or higher and restart the software." +
@@ -328,7 +329,8 @@ namespace AS726x_GUI
                 initialize_GUI(true);
             }
 
-            if (rtbStatus.Text.Contains("Error") || rtbStatus.Text.Contains("error"))
+            string initStatus = rtbStatus.Text.Substring(statusStart);
+            if (initStatus.Contains("Error") || initStatus.Contains("error"))
             {
                 writeStatus("Device init unsuccessfully");
                 System.Windows.Forms.MessageBox.Show(
