@@ -601,7 +601,7 @@ namespace AS726x_GUI
                                     RegisterTable.UpdateRegisterValueAndTable(0x3C, regVal, false);
                                     RegisterTable.UpdateRegisterValueAndTable(0x3D, regLSB, false);
                                     _tempCurrMeasVal._cal_LUX[0] = (UInt16)((regVal << 8) + regLSB);
-                                    if (_tempCurrMeasVal._cal_CCT[0] >= AS7261_CALIB_OUT_OF_RANGE)
+                                    if (_tempCurrMeasVal._cal_LUX[0] >= AS7261_CALIB_OUT_OF_RANGE)
                                     {
                                         tbCalLux.Text = "n.n.";
                                         calDataError = true;

@@ -443,6 +443,7 @@ namespace AS726x_GUI
                     if (int.TryParse(this.txtAS7261ContSampleStopVal.Text, out tmpVal) == false)
                     {
                         this.txtAS7261ContSampleStopVal.Text = "1";
+                        tmpVal = 1;
                     }
 
                     if (this.numSensorSamplesTakenCont >= tmpVal)
@@ -460,6 +461,7 @@ namespace AS726x_GUI
                 if (int.TryParse(this.txtContSampleStopVal.Text, out tmpVal) == false)
                 {
                     this.txtContSampleStopVal.Text = "1";
+                    tmpVal = 1;
                 }
 
                 if (this.numSensorSamplesTakenCont >= tmpVal)
