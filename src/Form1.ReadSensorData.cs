@@ -37,10 +37,10 @@ namespace AS726x_GUI
             byte regVal;
             byte regLSB = 0;      // LSB of the high and low content of the integrated values
             floatStruct fData;    // extracted float data
-            byte xByteV = 0;      // high byte V value
-            byte xByteX = 0;      // low byte X value of the calibrated values
-            byte xByteY = 0;      // low byte Y value
-            byte xByteZ = 0;      // low byte Z value
+            byte calByte3 = 0;    // bits 7..0 of a calibrated value, at its highest register
+            byte calByte2 = 0;    // bits 15..8 of a calibrated value
+            byte calByte1 = 0;    // bits 23..16 of a calibrated value
+            byte calByte0 = 0;    // bits 31..24 of a calibrated value, at its lowest register
             AS726x_iSPI_GUI.CurrentMeasVal _tempCurrMeasVal = new AS726x_iSPI_GUI.CurrentMeasVal();
 
             Stopwatch stopWatch = new Stopwatch();
@@ -336,20 +336,20 @@ namespace AS726x_GUI
                         // Read the values for X
                         if (chkCalXYZ.Checked)
                         {
-                            xByteZ = virtualRegister.Read(0x14);
-                            xByteY = virtualRegister.Read(0x15);
-                            xByteX = virtualRegister.Read(0x16);
-                            xByteV = virtualRegister.Read(0x17);
+                            calByte0 = virtualRegister.Read(0x14);
+                            calByte1 = virtualRegister.Read(0x15);
+                            calByte2 = virtualRegister.Read(0x16);
+                            calByte3 = virtualRegister.Read(0x17);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x17, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x16, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x15, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x14, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x17, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x16, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x15, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x14, calByte0, false);
                             if (fData.f >= AS7261_CALIB_OUT_OF_RANGE)
                             {
                                 tbCalX.Text = "n.n.";
@@ -362,20 +362,20 @@ namespace AS726x_GUI
                             _tempCurrMeasVal._cal_XYZ[0] = fData.f;
 
                             // Read the values for Y
-                            xByteZ = virtualRegister.Read(0x18);
-                            xByteY = virtualRegister.Read(0x19);
-                            xByteX = virtualRegister.Read(0x1A);
-                            xByteV = virtualRegister.Read(0x1B);
+                            calByte0 = virtualRegister.Read(0x18);
+                            calByte1 = virtualRegister.Read(0x19);
+                            calByte2 = virtualRegister.Read(0x1A);
+                            calByte3 = virtualRegister.Read(0x1B);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x1B, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x1A, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x19, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x18, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x1B, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x1A, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x19, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x18, calByte0, false);
                             if (fData.f >= AS7261_CALIB_OUT_OF_RANGE)
                             {
                                 tbCalY.Text = "n.n.";
@@ -388,20 +388,20 @@ namespace AS726x_GUI
                             _tempCurrMeasVal._cal_XYZ[1] = fData.f;
 
                             // Read the values for Z
-                            xByteZ = virtualRegister.Read(0x1C);
-                            xByteY = virtualRegister.Read(0x1D);
-                            xByteX = virtualRegister.Read(0x1E);
-                            xByteV = virtualRegister.Read(0x1F);
+                            calByte0 = virtualRegister.Read(0x1C);
+                            calByte1 = virtualRegister.Read(0x1D);
+                            calByte2 = virtualRegister.Read(0x1E);
+                            calByte3 = virtualRegister.Read(0x1F);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x1F, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x1E, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x1D, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x1C, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x1F, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x1E, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x1D, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x1C, calByte0, false);
                             if (fData.f >= AS7261_CALIB_OUT_OF_RANGE)
                             {
                                 tbCalZ.Text = "n.n.";
@@ -422,20 +422,20 @@ namespace AS726x_GUI
                             float x = (float)_tempCurrMeasVal._rawValues[0] / (float)(_tempCurrMeasVal._rawValues[0] + _tempCurrMeasVal._rawValues[1] + _tempCurrMeasVal._rawValues[2]);
                             float y = (float)_tempCurrMeasVal._rawValues[1] / (float)(_tempCurrMeasVal._rawValues[0] + _tempCurrMeasVal._rawValues[1] + _tempCurrMeasVal._rawValues[2]);
 
-                            xByteZ = virtualRegister.Read(0x20);
-                            xByteY = virtualRegister.Read(0x21);
-                            xByteX = virtualRegister.Read(0x22);
-                            xByteV = virtualRegister.Read(0x23);
+                            calByte0 = virtualRegister.Read(0x20);
+                            calByte1 = virtualRegister.Read(0x21);
+                            calByte2 = virtualRegister.Read(0x22);
+                            calByte3 = virtualRegister.Read(0x23);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x23, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x22, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x21, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x20, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x23, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x22, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x21, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x20, calByte0, false);
                             if (fData.f >= AS7261_CALIB_OUT_OF_RANGE)
                             {
                                 tb1931x.Text = "n.n.";
@@ -447,20 +447,20 @@ namespace AS726x_GUI
                             }
                             _tempCurrMeasVal._cal_xy1931[0] = fData.f;
 
-                            xByteZ = virtualRegister.Read(0x24);
-                            xByteY = virtualRegister.Read(0x25);
-                            xByteX = virtualRegister.Read(0x26);
-                            xByteV = virtualRegister.Read(0x27);
+                            calByte0 = virtualRegister.Read(0x24);
+                            calByte1 = virtualRegister.Read(0x25);
+                            calByte2 = virtualRegister.Read(0x26);
+                            calByte3 = virtualRegister.Read(0x27);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x27, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x26, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x25, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x24, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x27, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x26, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x25, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x24, calByte0, false);
                             if (fData.f >= AS7261_CALIB_OUT_OF_RANGE)
                             {
                                 tb1931y.Text = "n.n.";
@@ -486,20 +486,20 @@ namespace AS726x_GUI
                         // Read the values for 1976 u' and v'
                         if (chk1976upvp.Checked)
                         {
-                            xByteZ = virtualRegister.Read(0x28);
-                            xByteY = virtualRegister.Read(0x29);
-                            xByteX = virtualRegister.Read(0x2A);
-                            xByteV = virtualRegister.Read(0x2B);
+                            calByte0 = virtualRegister.Read(0x28);
+                            calByte1 = virtualRegister.Read(0x29);
+                            calByte2 = virtualRegister.Read(0x2A);
+                            calByte3 = virtualRegister.Read(0x2B);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x2B, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x2A, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x29, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x28, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x2B, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x2A, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x29, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x28, calByte0, false);
                             if (fData.f >= AS7261_CALIB_OUT_OF_RANGE)
                             {
                                 tbup.Text = "n.n.";
@@ -511,20 +511,20 @@ namespace AS726x_GUI
                             }
                             _tempCurrMeasVal._cal_uvpri[0] = fData.f;
 
-                            xByteZ = virtualRegister.Read(0x2C);
-                            xByteY = virtualRegister.Read(0x2D);
-                            xByteX = virtualRegister.Read(0x2E);
-                            xByteV = virtualRegister.Read(0x2F);
+                            calByte0 = virtualRegister.Read(0x2C);
+                            calByte1 = virtualRegister.Read(0x2D);
+                            calByte2 = virtualRegister.Read(0x2E);
+                            calByte3 = virtualRegister.Read(0x2F);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x2F, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x2E, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x2D, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x2C, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x2F, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x2E, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x2D, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x2C, calByte0, false);
                             if (fData.f >= AS7261_CALIB_OUT_OF_RANGE)
                             {
                                 tbvp.Text = "n.n.";
@@ -544,20 +544,20 @@ namespace AS726x_GUI
                         {
                             if (sensor.FwMajor < 11)
                             {
-                                xByteZ = virtualRegister.Read(0x3C);
-                                xByteY = virtualRegister.Read(0x3D);
-                                xByteX = virtualRegister.Read(0x3E);
-                                xByteV = virtualRegister.Read(0x3F);
+                                calByte0 = virtualRegister.Read(0x3C);
+                                calByte1 = virtualRegister.Read(0x3D);
+                                calByte2 = virtualRegister.Read(0x3E);
+                                calByte3 = virtualRegister.Read(0x3F);
 
                                 fData.f = 0.0f;             // Prepare the float for the extraction
-                                fData.b0 = xByteZ;
-                                fData.b1 = xByteY;
-                                fData.b2 = xByteX;
-                                fData.b3 = xByteV;
-                                RegisterTable.UpdateRegisterValueAndTable(0x3F, xByteV, false);
-                                RegisterTable.UpdateRegisterValueAndTable(0x3E, xByteX, false);
-                                RegisterTable.UpdateRegisterValueAndTable(0x3D, xByteY, false);
-                                RegisterTable.UpdateRegisterValueAndTable(0x3C, xByteZ, false);
+                                fData.b0 = calByte0;
+                                fData.b1 = calByte1;
+                                fData.b2 = calByte2;
+                                fData.b3 = calByte3;
+                                RegisterTable.UpdateRegisterValueAndTable(0x3F, calByte3, false);
+                                RegisterTable.UpdateRegisterValueAndTable(0x3E, calByte2, false);
+                                RegisterTable.UpdateRegisterValueAndTable(0x3D, calByte1, false);
+                                RegisterTable.UpdateRegisterValueAndTable(0x3C, calByte0, false);
                                 if (fData.f >= AS7261_CALIB_OUT_OF_RANGE)
                                 {
                                     tbCalLux.Text = "n.n.";
@@ -569,20 +569,20 @@ namespace AS726x_GUI
                                 }
                                 _tempCurrMeasVal._cal_LUX[0] = fData.f;
 
-                                xByteZ = virtualRegister.Read(0x40);
-                                xByteY = virtualRegister.Read(0x41);
-                                xByteX = virtualRegister.Read(0x42);
-                                xByteV = virtualRegister.Read(0x43);
+                                calByte0 = virtualRegister.Read(0x40);
+                                calByte1 = virtualRegister.Read(0x41);
+                                calByte2 = virtualRegister.Read(0x42);
+                                calByte3 = virtualRegister.Read(0x43);
 
                                 fData.f = 0.0f;             // Prepare the float for the extraction
-                                fData.b0 = xByteZ;
-                                fData.b1 = xByteY;
-                                fData.b2 = xByteX;
-                                fData.b3 = xByteV;
-                                RegisterTable.UpdateRegisterValueAndTable(0x43, xByteV, false);
-                                RegisterTable.UpdateRegisterValueAndTable(0x42, xByteX, false);
-                                RegisterTable.UpdateRegisterValueAndTable(0x41, xByteY, false);
-                                RegisterTable.UpdateRegisterValueAndTable(0x40, xByteZ, false);
+                                fData.b0 = calByte0;
+                                fData.b1 = calByte1;
+                                fData.b2 = calByte2;
+                                fData.b3 = calByte3;
+                                RegisterTable.UpdateRegisterValueAndTable(0x43, calByte3, false);
+                                RegisterTable.UpdateRegisterValueAndTable(0x42, calByte2, false);
+                                RegisterTable.UpdateRegisterValueAndTable(0x41, calByte1, false);
+                                RegisterTable.UpdateRegisterValueAndTable(0x40, calByte0, false);
                                 if (fData.f >= AS7261_CALIB_OUT_OF_RANGE)
                                 {
                                     tbCalCCT.Text = "n.n.";
@@ -633,20 +633,20 @@ namespace AS726x_GUI
                         // Read the values for 1960 u and v
                         if (chk1960uv.Checked)
                         {
-                            xByteZ = virtualRegister.Read(0x30);
-                            xByteY = virtualRegister.Read(0x31);
-                            xByteX = virtualRegister.Read(0x32);
-                            xByteV = virtualRegister.Read(0x33);
+                            calByte0 = virtualRegister.Read(0x30);
+                            calByte1 = virtualRegister.Read(0x31);
+                            calByte2 = virtualRegister.Read(0x32);
+                            calByte3 = virtualRegister.Read(0x33);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x33, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x32, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x31, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x30, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x33, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x32, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x31, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x30, calByte0, false);
                             if (fData.f >= AS7261_CALIB_OUT_OF_RANGE)
                             {
                                 tbu.Text = "n.n.";
@@ -658,20 +658,20 @@ namespace AS726x_GUI
                             }
                             _tempCurrMeasVal._cal_uv[0] = fData.f;
 
-                            xByteZ = virtualRegister.Read(0x34);
-                            xByteY = virtualRegister.Read(0x35);
-                            xByteX = virtualRegister.Read(0x36);
-                            xByteV = virtualRegister.Read(0x37);
+                            calByte0 = virtualRegister.Read(0x34);
+                            calByte1 = virtualRegister.Read(0x35);
+                            calByte2 = virtualRegister.Read(0x36);
+                            calByte3 = virtualRegister.Read(0x37);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x37, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x36, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x35, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x34, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x37, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x36, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x35, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x34, calByte0, false);
                             if (fData.f >= AS7261_CALIB_OUT_OF_RANGE)
                             {
                                 tbv.Text = "n.n.";
@@ -689,20 +689,20 @@ namespace AS726x_GUI
                         // Read the values for Duv
                         if (chkCalLuxCCT.Checked)
                         {
-                            xByteZ = virtualRegister.Read(0x38);
-                            xByteY = virtualRegister.Read(0x39);
-                            xByteX = virtualRegister.Read(0x3A);
-                            xByteV = virtualRegister.Read(0x3B);
+                            calByte0 = virtualRegister.Read(0x38);
+                            calByte1 = virtualRegister.Read(0x39);
+                            calByte2 = virtualRegister.Read(0x3A);
+                            calByte3 = virtualRegister.Read(0x3B);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x3B, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x3A, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x39, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x38, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x3B, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x3A, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x39, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x38, calByte0, false);
                             if (fData.f >= AS7261_CALIB_OUT_OF_RANGE)
                             {
                                 tbDupvp.Text = "n.n.";
@@ -794,20 +794,20 @@ namespace AS726x_GUI
                             RegisterTable.UpdateRegisterValueAndTable(0x12, regVal, false);
                             txtSensorData6.Text = rawVal[5].ToString();
 
-                            xByteZ = virtualRegister.Read(0x28);
-                            xByteY = virtualRegister.Read(0x29);
-                            xByteX = virtualRegister.Read(0x2A);
-                            xByteV = virtualRegister.Read(0x2B);
+                            calByte0 = virtualRegister.Read(0x28);
+                            calByte1 = virtualRegister.Read(0x29);
+                            calByte2 = virtualRegister.Read(0x2A);
+                            calByte3 = virtualRegister.Read(0x2B);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x2B, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x2A, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x29, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x28, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x2B, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x2A, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x29, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x28, calByte0, false);
                             txtSensorCdata6.Text = fData.f.ToString("F1");
                             _tempCurrMeasVal._calValues[5] = fData.f;
                         }
@@ -830,20 +830,20 @@ namespace AS726x_GUI
                             RegisterTable.UpdateRegisterValueAndTable(0x10, regVal, false);
                             txtSensorData5.Text = rawVal[4].ToString();
 
-                            xByteZ = virtualRegister.Read(0x24);
-                            xByteY = virtualRegister.Read(0x25);
-                            xByteX = virtualRegister.Read(0x26);
-                            xByteV = virtualRegister.Read(0x27);
+                            calByte0 = virtualRegister.Read(0x24);
+                            calByte1 = virtualRegister.Read(0x25);
+                            calByte2 = virtualRegister.Read(0x26);
+                            calByte3 = virtualRegister.Read(0x27);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x27, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x26, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x25, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x24, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x27, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x26, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x25, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x24, calByte0, false);
                             txtSensorCdata5.Text = fData.f.ToString("F1");
                             _tempCurrMeasVal._calValues[4] = fData.f;
                         }
@@ -856,20 +856,20 @@ namespace AS726x_GUI
                         RegisterTable.UpdateRegisterValueAndTable(0x0E, regVal, false);
                         txtSensorData4.Text = rawVal[3].ToString();
 
-                        xByteZ = virtualRegister.Read(0x20);
-                        xByteY = virtualRegister.Read(0x21);
-                        xByteX = virtualRegister.Read(0x22);
-                        xByteV = virtualRegister.Read(0x23);
+                        calByte0 = virtualRegister.Read(0x20);
+                        calByte1 = virtualRegister.Read(0x21);
+                        calByte2 = virtualRegister.Read(0x22);
+                        calByte3 = virtualRegister.Read(0x23);
 
                         fData.f = 0.0f;             // Prepare the float for the extraction
-                        fData.b0 = xByteZ;
-                        fData.b1 = xByteY;
-                        fData.b2 = xByteX;
-                        fData.b3 = xByteV;
-                        RegisterTable.UpdateRegisterValueAndTable(0x23, xByteV, false);
-                        RegisterTable.UpdateRegisterValueAndTable(0x22, xByteX, false);
-                        RegisterTable.UpdateRegisterValueAndTable(0x21, xByteY, false);
-                        RegisterTable.UpdateRegisterValueAndTable(0x20, xByteZ, false);
+                        fData.b0 = calByte0;
+                        fData.b1 = calByte1;
+                        fData.b2 = calByte2;
+                        fData.b3 = calByte3;
+                        RegisterTable.UpdateRegisterValueAndTable(0x23, calByte3, false);
+                        RegisterTable.UpdateRegisterValueAndTable(0x22, calByte2, false);
+                        RegisterTable.UpdateRegisterValueAndTable(0x21, calByte1, false);
+                        RegisterTable.UpdateRegisterValueAndTable(0x20, calByte0, false);
                         txtSensorCdata4.Text = fData.f.ToString("F1");
                         _tempCurrMeasVal._calValues[3] = fData.f;
 
@@ -881,20 +881,20 @@ namespace AS726x_GUI
                         RegisterTable.UpdateRegisterValueAndTable(0x0C, regVal, false);
                         txtSensorData3.Text = rawVal[2].ToString();
 
-                        xByteZ = virtualRegister.Read(0x1C);
-                        xByteY = virtualRegister.Read(0x1D);
-                        xByteX = virtualRegister.Read(0x1E);
-                        xByteV = virtualRegister.Read(0x1F);
+                        calByte0 = virtualRegister.Read(0x1C);
+                        calByte1 = virtualRegister.Read(0x1D);
+                        calByte2 = virtualRegister.Read(0x1E);
+                        calByte3 = virtualRegister.Read(0x1F);
 
                         fData.f = 0.0f;             // Prepare the float for the extraction
-                        fData.b0 = xByteZ;
-                        fData.b1 = xByteY;
-                        fData.b2 = xByteX;
-                        fData.b3 = xByteV;
-                        RegisterTable.UpdateRegisterValueAndTable(0x1F, xByteV, false);
-                        RegisterTable.UpdateRegisterValueAndTable(0x1E, xByteX, false);
-                        RegisterTable.UpdateRegisterValueAndTable(0x1D, xByteY, false);
-                        RegisterTable.UpdateRegisterValueAndTable(0x1C, xByteZ, false);
+                        fData.b0 = calByte0;
+                        fData.b1 = calByte1;
+                        fData.b2 = calByte2;
+                        fData.b3 = calByte3;
+                        RegisterTable.UpdateRegisterValueAndTable(0x1F, calByte3, false);
+                        RegisterTable.UpdateRegisterValueAndTable(0x1E, calByte2, false);
+                        RegisterTable.UpdateRegisterValueAndTable(0x1D, calByte1, false);
+                        RegisterTable.UpdateRegisterValueAndTable(0x1C, calByte0, false);
                         txtSensorCdata3.Text = fData.f.ToString("F1");
                         _tempCurrMeasVal._calValues[2] = fData.f;
 
@@ -917,20 +917,20 @@ namespace AS726x_GUI
                             RegisterTable.UpdateRegisterValueAndTable(0x0A, regVal, false);
                             txtSensorData2.Text = rawVal[1].ToString();
 
-                            xByteZ = virtualRegister.Read(0x18);
-                            xByteY = virtualRegister.Read(0x19);
-                            xByteX = virtualRegister.Read(0x1A);
-                            xByteV = virtualRegister.Read(0x1B);
+                            calByte0 = virtualRegister.Read(0x18);
+                            calByte1 = virtualRegister.Read(0x19);
+                            calByte2 = virtualRegister.Read(0x1A);
+                            calByte3 = virtualRegister.Read(0x1B);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x1B, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x1A, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x19, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x18, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x1B, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x1A, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x19, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x18, calByte0, false);
                             txtSensorCdata2.Text = fData.f.ToString("F1");
                             _tempCurrMeasVal._calValues[1] = fData.f;
                         }
@@ -954,20 +954,20 @@ namespace AS726x_GUI
                             RegisterTable.UpdateRegisterValueAndTable(0x08, regVal, false);
                             txtSensorData1.Text = rawVal[0].ToString();
 
-                            xByteZ = virtualRegister.Read(0x14);
-                            xByteY = virtualRegister.Read(0x15);
-                            xByteX = virtualRegister.Read(0x16);
-                            xByteV = virtualRegister.Read(0x17);
+                            calByte0 = virtualRegister.Read(0x14);
+                            calByte1 = virtualRegister.Read(0x15);
+                            calByte2 = virtualRegister.Read(0x16);
+                            calByte3 = virtualRegister.Read(0x17);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x17, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x16, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x15, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x14, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x17, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x16, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x15, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x14, calByte0, false);
                             txtSensorCdata1.Text = fData.f.ToString("F1");
                             _tempCurrMeasVal._calValues[0] = fData.f;
                         }
@@ -1031,20 +1031,20 @@ namespace AS726x_GUI
                             RegisterTable.UpdateRegisterValueAndTable(0x08, regVal, false);
                             txtSensorData1.Text = rawVal[0].ToString();
 
-                            xByteZ = virtualRegister.Read(0x14);
-                            xByteY = virtualRegister.Read(0x15);
-                            xByteX = virtualRegister.Read(0x16);
-                            xByteV = virtualRegister.Read(0x17);
+                            calByte0 = virtualRegister.Read(0x14);
+                            calByte1 = virtualRegister.Read(0x15);
+                            calByte2 = virtualRegister.Read(0x16);
+                            calByte3 = virtualRegister.Read(0x17);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x17, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x16, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x15, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x14, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x17, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x16, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x15, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x14, calByte0, false);
                             txtSensorCdata1.Text = fData.f.ToString("F1");
                             _tempCurrMeasVal._calValues[0] = fData.f;
                         }
@@ -1069,20 +1069,20 @@ namespace AS726x_GUI
                             RegisterTable.UpdateRegisterValueAndTable(0x0A, regVal, false);
                             txtSensorData2.Text = rawVal[1].ToString();
 
-                            xByteZ = virtualRegister.Read(0x18);
-                            xByteY = virtualRegister.Read(0x19);
-                            xByteX = virtualRegister.Read(0x1A);
-                            xByteV = virtualRegister.Read(0x1B);
+                            calByte0 = virtualRegister.Read(0x18);
+                            calByte1 = virtualRegister.Read(0x19);
+                            calByte2 = virtualRegister.Read(0x1A);
+                            calByte3 = virtualRegister.Read(0x1B);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x1B, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x1A, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x19, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x18, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x1B, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x1A, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x19, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x18, calByte0, false);
                             txtSensorCdata2.Text = fData.f.ToString("F1");
                             _tempCurrMeasVal._calValues[1] = fData.f;
                         }
@@ -1097,20 +1097,20 @@ namespace AS726x_GUI
                         RegisterTable.UpdateRegisterValueAndTable(0x0C, regVal, false);
                         txtSensorData3.Text = rawVal[2].ToString();
 
-                        xByteZ = virtualRegister.Read(0x1C);
-                        xByteY = virtualRegister.Read(0x1D);
-                        xByteX = virtualRegister.Read(0x1E);
-                        xByteV = virtualRegister.Read(0x1F);
+                        calByte0 = virtualRegister.Read(0x1C);
+                        calByte1 = virtualRegister.Read(0x1D);
+                        calByte2 = virtualRegister.Read(0x1E);
+                        calByte3 = virtualRegister.Read(0x1F);
 
                         fData.f = 0.0f;             // Prepare the float for the extraction
-                        fData.b0 = xByteZ;
-                        fData.b1 = xByteY;
-                        fData.b2 = xByteX;
-                        fData.b3 = xByteV;
-                        RegisterTable.UpdateRegisterValueAndTable(0x1F, xByteV, false);
-                        RegisterTable.UpdateRegisterValueAndTable(0x1E, xByteX, false);
-                        RegisterTable.UpdateRegisterValueAndTable(0x1D, xByteY, false);
-                        RegisterTable.UpdateRegisterValueAndTable(0x1C, xByteZ, false);
+                        fData.b0 = calByte0;
+                        fData.b1 = calByte1;
+                        fData.b2 = calByte2;
+                        fData.b3 = calByte3;
+                        RegisterTable.UpdateRegisterValueAndTable(0x1F, calByte3, false);
+                        RegisterTable.UpdateRegisterValueAndTable(0x1E, calByte2, false);
+                        RegisterTable.UpdateRegisterValueAndTable(0x1D, calByte1, false);
+                        RegisterTable.UpdateRegisterValueAndTable(0x1C, calByte0, false);
                         txtSensorCdata3.Text = fData.f.ToString("F1");
                         _tempCurrMeasVal._calValues[2] = fData.f;
 
@@ -1124,20 +1124,20 @@ namespace AS726x_GUI
                         RegisterTable.UpdateRegisterValueAndTable(0x0E, regVal, false);
                         txtSensorData4.Text = rawVal[3].ToString();
 
-                        xByteZ = virtualRegister.Read(0x20);
-                        xByteY = virtualRegister.Read(0x21);
-                        xByteX = virtualRegister.Read(0x22);
-                        xByteV = virtualRegister.Read(0x23);
+                        calByte0 = virtualRegister.Read(0x20);
+                        calByte1 = virtualRegister.Read(0x21);
+                        calByte2 = virtualRegister.Read(0x22);
+                        calByte3 = virtualRegister.Read(0x23);
 
                         fData.f = 0.0f;             // Prepare the float for the extraction
-                        fData.b0 = xByteZ;
-                        fData.b1 = xByteY;
-                        fData.b2 = xByteX;
-                        fData.b3 = xByteV;
-                        RegisterTable.UpdateRegisterValueAndTable(0x23, xByteV, false);
-                        RegisterTable.UpdateRegisterValueAndTable(0x22, xByteX, false);
-                        RegisterTable.UpdateRegisterValueAndTable(0x21, xByteY, false);
-                        RegisterTable.UpdateRegisterValueAndTable(0x20, xByteZ, false);
+                        fData.b0 = calByte0;
+                        fData.b1 = calByte1;
+                        fData.b2 = calByte2;
+                        fData.b3 = calByte3;
+                        RegisterTable.UpdateRegisterValueAndTable(0x23, calByte3, false);
+                        RegisterTable.UpdateRegisterValueAndTable(0x22, calByte2, false);
+                        RegisterTable.UpdateRegisterValueAndTable(0x21, calByte1, false);
+                        RegisterTable.UpdateRegisterValueAndTable(0x20, calByte0, false);
                         txtSensorCdata4.Text = fData.f.ToString("F1");
                         _tempCurrMeasVal._calValues[3] = fData.f;
 
@@ -1161,20 +1161,20 @@ namespace AS726x_GUI
                             RegisterTable.UpdateRegisterValueAndTable(0x10, regVal, false);
                             txtSensorData5.Text = rawVal[4].ToString();
 
-                            xByteZ = virtualRegister.Read(0x24);
-                            xByteY = virtualRegister.Read(0x25);
-                            xByteX = virtualRegister.Read(0x26);
-                            xByteV = virtualRegister.Read(0x27);
+                            calByte0 = virtualRegister.Read(0x24);
+                            calByte1 = virtualRegister.Read(0x25);
+                            calByte2 = virtualRegister.Read(0x26);
+                            calByte3 = virtualRegister.Read(0x27);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x27, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x26, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x25, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x24, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x27, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x26, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x25, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x24, calByte0, false);
                             txtSensorCdata5.Text = fData.f.ToString("F1");
                             _tempCurrMeasVal._calValues[4] = fData.f;
                         }
@@ -1199,20 +1199,20 @@ namespace AS726x_GUI
                             RegisterTable.UpdateRegisterValueAndTable(0x12, regVal, false);
                             txtSensorData6.Text = rawVal[5].ToString();
 
-                            xByteZ = virtualRegister.Read(0x28);
-                            xByteY = virtualRegister.Read(0x29);
-                            xByteX = virtualRegister.Read(0x2A);
-                            xByteV = virtualRegister.Read(0x2B);
+                            calByte0 = virtualRegister.Read(0x28);
+                            calByte1 = virtualRegister.Read(0x29);
+                            calByte2 = virtualRegister.Read(0x2A);
+                            calByte3 = virtualRegister.Read(0x2B);
 
                             fData.f = 0.0f;             // Prepare the float for the extraction
-                            fData.b0 = xByteZ;
-                            fData.b1 = xByteY;
-                            fData.b2 = xByteX;
-                            fData.b3 = xByteV;
-                            RegisterTable.UpdateRegisterValueAndTable(0x2B, xByteV, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x2A, xByteX, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x29, xByteY, false);
-                            RegisterTable.UpdateRegisterValueAndTable(0x28, xByteZ, false);
+                            fData.b0 = calByte0;
+                            fData.b1 = calByte1;
+                            fData.b2 = calByte2;
+                            fData.b3 = calByte3;
+                            RegisterTable.UpdateRegisterValueAndTable(0x2B, calByte3, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x2A, calByte2, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x29, calByte1, false);
+                            RegisterTable.UpdateRegisterValueAndTable(0x28, calByte0, false);
                             txtSensorCdata6.Text = fData.f.ToString("F1");
                             _tempCurrMeasVal._calValues[5] = fData.f;
                         }
