@@ -25,7 +25,7 @@ namespace AS726x_GUI
                     case DeviceNames.AS7261N:
                     case DeviceNames.AS7264N:
                         byte msb;
-                        UInt16[] tmp = new UInt16[4];
+                        UInt16[] xyzn = new UInt16[4];
 
                         //Set register with data type info.
                         //3 -> int, 2 -> float, 1 -> byte, 0 -> actual values without calibration
@@ -33,59 +33,59 @@ namespace AS726x_GUI
                         myI2C.WriteSingleReg((byte)sensorAddr, 0xFA, 0x83);
                         RegisterTable.UpdateRegisterValueAndTable(0xFA, 0x83, false);
 
-                        byte[] tmpArray1 = new byte[4];
-                        myI2C.ReadToBuffer((byte)sensorAddr, 0xDC, out tmpArray1, 4);
+                        byte[] nyBytes = new byte[4];
+                        myI2C.ReadToBuffer((byte)sensorAddr, 0xDC, out nyBytes, 4);
 
-                        byte[] tmpArray2 = new byte[4];
-                        myI2C.ReadToBuffer((byte)sensorAddr, 0xEC, out tmpArray2, 4);
+                        byte[] zxBytes = new byte[4];
+                        myI2C.ReadToBuffer((byte)sensorAddr, 0xEC, out zxBytes, 4);
                         
-                        RegisterTable.UpdateRegisterValueAndTable(0xDC, tmpArray1[0], false);
-                        RegisterTable.UpdateRegisterValueAndTable(0xDD, tmpArray1[1], false);
-                        RegisterTable.UpdateRegisterValueAndTable(0xDE, tmpArray1[2], false);
-                        RegisterTable.UpdateRegisterValueAndTable(0xDF, tmpArray1[3], false);
-                        RegisterTable.UpdateRegisterValueAndTable(0xEC, tmpArray2[0], false);
-                        RegisterTable.UpdateRegisterValueAndTable(0xED, tmpArray2[1], false);
-                        RegisterTable.UpdateRegisterValueAndTable(0xEE, tmpArray2[2], false);
-                        RegisterTable.UpdateRegisterValueAndTable(0xEF, tmpArray2[3], false);
+                        RegisterTable.UpdateRegisterValueAndTable(0xDC, nyBytes[0], false);
+                        RegisterTable.UpdateRegisterValueAndTable(0xDD, nyBytes[1], false);
+                        RegisterTable.UpdateRegisterValueAndTable(0xDE, nyBytes[2], false);
+                        RegisterTable.UpdateRegisterValueAndTable(0xDF, nyBytes[3], false);
+                        RegisterTable.UpdateRegisterValueAndTable(0xEC, zxBytes[0], false);
+                        RegisterTable.UpdateRegisterValueAndTable(0xED, zxBytes[1], false);
+                        RegisterTable.UpdateRegisterValueAndTable(0xEE, zxBytes[2], false);
+                        RegisterTable.UpdateRegisterValueAndTable(0xEF, zxBytes[3], false);
 
-                        tmp[3] = (UInt16)((tmpArray1[1] << 8) + tmpArray1[0]);
-                        tmp[1]= (UInt16)((tmpArray1[3] << 8) + tmpArray1[2]);
-                        tmp[2] = (UInt16)((tmpArray2[1] << 8) + tmpArray2[0]);
-                        tmp[0]= (UInt16)((tmpArray2[3] << 8) + tmpArray2[2]);
+                        xyzn[3] = (UInt16)((nyBytes[1] << 8) + nyBytes[0]);
+                        xyzn[1]= (UInt16)((nyBytes[3] << 8) + nyBytes[2]);
+                        xyzn[2] = (UInt16)((zxBytes[1] << 8) + zxBytes[0]);
+                        xyzn[0]= (UInt16)((zxBytes[3] << 8) + zxBytes[2]);
 
                         if (rbBANK1.Checked == true)
                         {
-                            rawMeasVal[0] = tmp[0];
-                            rawMeasVal[1] = tmp[1];
-                            rawMeasVal[2] = tmp[2];
+                            rawMeasVal[0] = xyzn[0];
+                            rawMeasVal[1] = xyzn[1];
+                            rawMeasVal[2] = xyzn[2];
                             rawMeasVal[3] = 0;
                             
                             if (currentDevice == DeviceNames.AS7261N)
                             {
-                                rawMeasVal[4] = tmp[3];
+                                rawMeasVal[4] = xyzn[3];
                                 rawMeasVal[5] = 0;
                             }
                             else
                             {
                                 rawMeasVal[4] = 0;
-                                rawMeasVal[5] = tmp[3];
+                                rawMeasVal[5] = xyzn[3];
                             }
                         }
                         else
                         {
-                            rawMeasVal[0] = tmp[0];
-                            rawMeasVal[1] = tmp[1];
+                            rawMeasVal[0] = xyzn[0];
+                            rawMeasVal[1] = xyzn[1];
                             rawMeasVal[2] = 0;
-                            rawMeasVal[3] = tmp[2];
+                            rawMeasVal[3] = xyzn[2];
 
                             if (currentDevice == DeviceNames.AS7261N)
                             {
                                 rawMeasVal[4] = 0;
-                                rawMeasVal[5] = tmp[3];
+                                rawMeasVal[5] = xyzn[3];
                             }
                             else
                             {
-                                rawMeasVal[4] = tmp[3];
+                                rawMeasVal[4] = xyzn[3];
                                 rawMeasVal[5] = 0;
                             }
                         }
@@ -313,7 +313,7 @@ namespace AS726x_GUI
         {
             byte result = 0;
             byte m = 0;
-            UInt16[] rawMeasVal1 = new UInt16[6];
+            UInt16[] bankRawMeasVal = new UInt16[6];
             rawMeasVal = new UInt16[6];
 
             if (ftdiConnected == false)
@@ -339,14 +339,14 @@ namespace AS726x_GUI
                         return 1;
 
                     //get Raw values
-                    m = getRawMeasVal(out rawMeasVal1);
+                    m = getRawMeasVal(out bankRawMeasVal);
                     if (m > 0)
                         return 4;
                 }
 
                 if (mode == 2)
                 {
-                    rawMeasVal = rawMeasVal1;
+                    rawMeasVal = bankRawMeasVal;
                     rbBANK1.Checked = true;
                 }
 
@@ -359,22 +359,22 @@ namespace AS726x_GUI
                     else if (m > 0)
                         return 1;
 
-                    m = getRawMeasVal(out rawMeasVal1);
+                    m = getRawMeasVal(out bankRawMeasVal);
                     if (m > 0)
                         return 4;
                 }
 
                 if (mode == 0 || mode == 1)
                 {
-                    rawMeasVal = rawMeasVal1;
+                    rawMeasVal = bankRawMeasVal;
                 }
                 else if (mode == 2)
                 {
-                    rawMeasVal[2] = rawMeasVal1[2];
+                    rawMeasVal[2] = bankRawMeasVal[2];
                     if (device == DeviceNames.AS7261N)
-                        rawMeasVal[4] = rawMeasVal1[4];
+                        rawMeasVal[4] = bankRawMeasVal[4];
                     else if (device == DeviceNames.AS7264N)
-                        rawMeasVal[5] = rawMeasVal1[5];
+                        rawMeasVal[5] = bankRawMeasVal[5];
                     rbBANK2.Checked = true;
                 }
             

@@ -202,8 +202,8 @@ namespace AS726x_GUI
                     case DeviceNames.AS7261:
                         bool calDataError = false;
                         bool calDataWarning = false;
-                        float xyCalDiff1 = 0;
-                        float xyCalDiff2 = 0;
+                        float xCalDiff = 0;
+                        float yCalDiff = 0;
 
                         if (rbBANK3.Checked) //oneShot
                         {
@@ -472,10 +472,10 @@ namespace AS726x_GUI
                             }
                             _tempCurrMeasVal._cal_xy1931[1] = fData.f;
 
-                            xyCalDiff1 = Math.Abs(x - _tempCurrMeasVal._cal_xy1931[0]);
-                            xyCalDiff2 = Math.Abs(y - _tempCurrMeasVal._cal_xy1931[1]);
+                            xCalDiff = Math.Abs(x - _tempCurrMeasVal._cal_xy1931[0]);
+                            yCalDiff = Math.Abs(y - _tempCurrMeasVal._cal_xy1931[1]);
 
-                            if (xyCalDiff1 > AS7261_XY_MAX_DIFF || xyCalDiff2 > AS7261_XY_MAX_DIFF)
+                            if (xCalDiff > AS7261_XY_MAX_DIFF || yCalDiff > AS7261_XY_MAX_DIFF)
                             {
                                 calDataWarning = true;
                             }
@@ -732,7 +732,7 @@ namespace AS726x_GUI
                         {
                             lblCalibDataOutOfRange.Visible = true;
                             lblCalibDataOutOfRange.ForeColor = Color.Black;
-                            lblCalibDataOutOfRange.Text += " [dx=" + xyCalDiff1.ToString("F4") + "; dy=" + xyCalDiff2.ToString("F4") + "]";
+                            lblCalibDataOutOfRange.Text += " [dx=" + xCalDiff.ToString("F4") + "; dy=" + yCalDiff.ToString("F4") + "]";
                         }
                         else
                         {
