@@ -492,7 +492,7 @@ namespace AS726x_GUI
                 {
                     case DeviceNames.AS7261N:
                     case DeviceNames.AS7264N:
-                        RegAddrs7261n regAddrAs7261 = RegAddrs7261n.BANK;
+                        RegAddrs7261n regAddrAs7261n = RegAddrs7261n.BANK;
 
                         if (bankNum == 0)       //CONTROL_BANK[1:0]
                         {
@@ -503,11 +503,11 @@ namespace AS726x_GUI
                         {
                             temp_setting = 0x80;         //b10 to configure as a 1-channel device      
                         }
-                        myI2C.WriteSingleReg(intAddr, (byte)regAddrAs7261, temp_setting);       //write the settings
-                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261, temp_setting, false);
-                        regAddrAs7261 = RegAddrs7261n.INTR_CLEAR;
-                        myI2C.WriteSingleReg(intAddr, (byte)regAddrAs7261, 0x04);
-                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261, 0x04, false);
+                        myI2C.WriteSingleReg(intAddr, (byte)regAddrAs7261n, temp_setting);       //write the settings
+                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261n, temp_setting, false);
+                        regAddrAs7261n = RegAddrs7261n.INTR_CLEAR;
+                        myI2C.WriteSingleReg(intAddr, (byte)regAddrAs7261n, 0x04);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261n, 0x04, false);
                         break;
 
                     case DeviceNames.AS7261:
@@ -703,11 +703,11 @@ namespace AS726x_GUI
 
                     case DeviceNames.AS7261N:
                     case DeviceNames.AS7264N:
-                        RegAddrs7261n regAddrAs7261 = RegAddrs7261n.ATIME;
+                        RegAddrs7261n regAddrAs7261n = RegAddrs7261n.ATIME;
                         regVal = (byte)(0x100 - regVal);
-                        myI2C.WriteSingleReg(devAddr, (byte)regAddrAs7261, regVal);     //Should be -1 multiple of ~2.8ms in 8-bit twos complement
-                        myI2C.ReadSingleReg(devAddr, (byte)regAddrAs7261, out intLogReg);
-                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261, regVal, false);
+                        myI2C.WriteSingleReg(devAddr, (byte)regAddrAs7261n, regVal);     //Should be -1 multiple of ~2.8ms in 8-bit twos complement
+                        myI2C.ReadSingleReg(devAddr, (byte)regAddrAs7261n, out intLogReg);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261n, regVal, false);
                         break;
 
                     case DeviceNames.AS7261:
@@ -766,9 +766,9 @@ namespace AS726x_GUI
 
                     case DeviceNames.AS7261N:
                     case DeviceNames.AS7264N:
-                        RegAddrs7261n regAddrAs7261 = RegAddrs7261n.ATIME;
-                        myI2C.ReadSingleReg(devAddr, (byte)regAddrAs7261, out intTimeRegVal);
-                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261, intTimeRegVal, false);
+                        RegAddrs7261n regAddrAs7261n = RegAddrs7261n.ATIME;
+                        myI2C.ReadSingleReg(devAddr, (byte)regAddrAs7261n, out intTimeRegVal);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261n, intTimeRegVal, false);
                         break;
                     case DeviceNames.AS7261:
                     case DeviceNames.AS7262:
@@ -821,12 +821,12 @@ namespace AS726x_GUI
                 {
                     case DeviceNames.AS7261N:
                     case DeviceNames.AS7264N:
-                        RegAddrs7261n regAddrAs7261 = RegAddrs7261n.GAIN_IDRV;
-                        myI2C.ReadSingleReg(devAddr, (byte)regAddrAs7261, out reg);
+                        RegAddrs7261n regAddrAs7261n = RegAddrs7261n.GAIN_IDRV;
+                        myI2C.ReadSingleReg(devAddr, (byte)regAddrAs7261n, out reg);
                         reg = (byte)(reg & 0xFC);
                         reg = (byte)(reg + gain);
-                        myI2C.WriteSingleReg(devAddr, (byte)regAddrAs7261, reg);
-                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261, reg, false);
+                        myI2C.WriteSingleReg(devAddr, (byte)regAddrAs7261n, reg);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261n, reg, false);
                         break;
 
                     case DeviceNames.AS7261:
@@ -889,10 +889,10 @@ namespace AS726x_GUI
 
                     case DeviceNames.AS7261N:
                     case DeviceNames.AS7264N:
-                        RegAddrs7261n regAddrAs7261 = RegAddrs7261n.GAIN_IDRV;
-                        myI2C.ReadSingleReg(devAddr, (byte)regAddrAs7261, out temp);
+                        RegAddrs7261n regAddrAs7261n = RegAddrs7261n.GAIN_IDRV;
+                        myI2C.ReadSingleReg(devAddr, (byte)regAddrAs7261n, out temp);
                         gain = (byte)(gain + (byte)((temp & 0x03)));
-                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261, temp, false);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261n, temp, false);
                         break;
 
                     case DeviceNames.AS7261:
@@ -931,7 +931,7 @@ namespace AS726x_GUI
                 return;
             }
             byte reg;
-            byte retNack;
+            byte ledControlReg;
             byte devAddr = ReadMainDevID();
 
             if (current < 0 || current > 3)
@@ -943,39 +943,39 @@ namespace AS726x_GUI
                 {
                     case DeviceNames.AS7261N:
                     case DeviceNames.AS7264N:
-                        RegAddrs7261n regAddrAs7261 = RegAddrs7261n.LED_IND;
-                        myI2C.ReadSingleReg(devAddr, (byte)regAddrAs7261, out reg);
+                        RegAddrs7261n regAddrAs7261n = RegAddrs7261n.LED_IND;
+                        myI2C.ReadSingleReg(devAddr, (byte)regAddrAs7261n, out reg);
                         reg &= 0xf3;
                         reg += (byte)(current << 2);
-                        myI2C.WriteSingleReg(devAddr, (byte)regAddrAs7261, reg);
-                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261, reg, false);
+                        myI2C.WriteSingleReg(devAddr, (byte)regAddrAs7261n, reg);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261n, reg, false);
                         break;
 
                     case DeviceNames.AS7261:
-                        retNack = 0x07;
-                        reg = (byte)virtualRegister.Read((byte)retNack);
+                        ledControlReg = 0x07;
+                        reg = (byte)virtualRegister.Read((byte)ledControlReg);
                         reg &= 0xcf;
                         reg += (byte)(current << 4);
-                        virtualRegister.Write((byte)retNack, reg);
-                        RegisterTable.UpdateRegisterValueAndTable((byte)retNack, reg, false);
+                        virtualRegister.Write((byte)ledControlReg, reg);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)ledControlReg, reg, false);
                         break;
 
                     case DeviceNames.AS7262:
-                        retNack = 0x07;
-                        reg = (byte)virtualRegister.Read((byte)retNack);
+                        ledControlReg = 0x07;
+                        reg = (byte)virtualRegister.Read((byte)ledControlReg);
                         reg &= 0xcf;
                         reg += (byte)(current << 4);
-                        virtualRegister.Write((byte)retNack, reg);
-                        RegisterTable.UpdateRegisterValueAndTable((byte)retNack, reg, false);
+                        virtualRegister.Write((byte)ledControlReg, reg);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)ledControlReg, reg, false);
                         break;
 
                     case DeviceNames.AS7263:
-                        retNack = 0x07;
-                        reg = (byte)virtualRegister.Read((byte)retNack);
+                        ledControlReg = 0x07;
+                        reg = (byte)virtualRegister.Read((byte)ledControlReg);
                         reg &= 0xcf;
                         reg += (byte)(current << 4);
-                        virtualRegister.Write((byte)retNack, reg);
-                        RegisterTable.UpdateRegisterValueAndTable((byte)retNack, reg, false);
+                        virtualRegister.Write((byte)ledControlReg, reg);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)ledControlReg, reg, false);
                         break;
                 }
             }
