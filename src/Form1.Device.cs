@@ -221,8 +221,8 @@ namespace AS726x_GUI
                         myI2C.WriteSingleReg(devAddr, 0x88, 0x00);
 
                         myI2C.WriteSingleReg(devAddr, 0x9a, 0x02);
-                        myI2C.WriteSingleReg(devAddr, 0xdb, 0x00);
-                        myI2C.WriteSingleReg(devAddr, 0xf8, 0x04);
+                        myI2C.WriteSingleReg(devAddr, (byte)RegAddrs7261n.BANK, 0x00);
+                        myI2C.WriteSingleReg(devAddr, (byte)RegAddrs7261n.INTR_CLEAR, 0x04);
 
                         rbBANK0.Checked = true;
                         hScrIntTime.Value = 0xff;
@@ -299,11 +299,11 @@ namespace AS726x_GUI
                                 (currentDevice == DeviceNames.AS7262) ||
                                 (currentDevice == DeviceNames.AS7263))
                 {
-                    byte tempReg = virtualRegister.Read(0x07);
+                    byte tempReg = virtualRegister.Read((byte)RegAddrs7261.LED_CONTROL);
                     if ((tempReg & 0x01) == 0x01)
                     {
                         tempReg = (byte)(tempReg & 0xfe);
-                        virtualRegister.Write(0x07, tempReg);
+                        virtualRegister.Write((byte)RegAddrs7261.LED_CONTROL, tempReg);
                     }
                 }
 
@@ -712,23 +712,23 @@ namespace AS726x_GUI
 
                     case DeviceNames.AS7261:
                         if (regVal == 0x00) regVal = 0x01;
-                        virtualRegister.Write(0x05, regVal);
-                        intLogReg = virtualRegister.Read(0x05);
-                        RegisterTable.UpdateRegisterValueAndTable(0x05, regVal, false);
+                        virtualRegister.Write((byte)RegAddrs7261.INT_T, regVal);
+                        intLogReg = virtualRegister.Read((byte)RegAddrs7261.INT_T);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)RegAddrs7261.INT_T, regVal, false);
                         break;
 
                     case DeviceNames.AS7262:
                         if (regVal == 0x00) regVal = 0x01;
-                        virtualRegister.Write(0x05, regVal);
-                        intLogReg = virtualRegister.Read(0x05);
-                        RegisterTable.UpdateRegisterValueAndTable(0x05, regVal, false);
+                        virtualRegister.Write((byte)RegAddrs7262.INT_T, regVal);
+                        intLogReg = virtualRegister.Read((byte)RegAddrs7262.INT_T);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)RegAddrs7262.INT_T, regVal, false);
                         break;
 
                     case DeviceNames.AS7263:
                         if (regVal == 0x00) regVal = 0x01;
-                        virtualRegister.Write(0x05, regVal);
-                        intLogReg = virtualRegister.Read(0x05);
-                        RegisterTable.UpdateRegisterValueAndTable(0x05, regVal, false);
+                        virtualRegister.Write((byte)RegAddrs7263.INT_T, regVal);
+                        intLogReg = virtualRegister.Read((byte)RegAddrs7263.INT_T);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)RegAddrs7263.INT_T, regVal, false);
                         break;
                 }
 
@@ -773,8 +773,8 @@ namespace AS726x_GUI
                     case DeviceNames.AS7261:
                     case DeviceNames.AS7262:
                     case DeviceNames.AS7263:
-                        intTimeRegVal = virtualRegister.Read(0x05);
-                        RegisterTable.UpdateRegisterValueAndTable(0x05, intTimeRegVal, false);
+                        intTimeRegVal = virtualRegister.Read((byte)RegAddrs7261.INT_T);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)RegAddrs7261.INT_T, intTimeRegVal, false);
                         break;
 
                     //This should never be called, leaving for the sake of completion
@@ -952,7 +952,7 @@ namespace AS726x_GUI
                         break;
 
                     case DeviceNames.AS7261:
-                        ledControlReg = 0x07;
+                        ledControlReg = (byte)RegAddrs7261.LED_CONTROL;
                         reg = (byte)virtualRegister.Read((byte)ledControlReg);
                         reg &= 0xcf;
                         reg += (byte)(current << 4);
@@ -961,7 +961,7 @@ namespace AS726x_GUI
                         break;
 
                     case DeviceNames.AS7262:
-                        ledControlReg = 0x07;
+                        ledControlReg = (byte)RegAddrs7262.LED_CONTROL;
                         reg = (byte)virtualRegister.Read((byte)ledControlReg);
                         reg &= 0xcf;
                         reg += (byte)(current << 4);
@@ -970,7 +970,7 @@ namespace AS726x_GUI
                         break;
 
                     case DeviceNames.AS7263:
-                        ledControlReg = 0x07;
+                        ledControlReg = (byte)RegAddrs7263.LED_CONTROL;
                         reg = (byte)virtualRegister.Read((byte)ledControlReg);
                         reg &= 0xcf;
                         reg += (byte)(current << 4);
@@ -1012,7 +1012,7 @@ namespace AS726x_GUI
                 {
                     case DeviceNames.AS7261N:
                     case DeviceNames.AS7264N:
-                        myI2C.WriteSingleReg(intAddr, 0xf8, 0x04);       // reset data ready
+                        myI2C.WriteSingleReg(intAddr, (byte)RegAddrs7261n.INTR_CLEAR, 0x04);       // reset data ready
                         myI2C.WriteSingleReg(intAddr, 0xfa, 0x03);   // start one-shot
 
                         stopwatch.Start();
@@ -1020,7 +1020,7 @@ namespace AS726x_GUI
                         {
                             if (!DeviceInitialized) break;
 
-                            myI2C.ReadSingleReg(intAddr, 0xf8, out result);
+                            myI2C.ReadSingleReg(intAddr, (byte)RegAddrs7261n.INTR_CLEAR, out result);
 
                             if (stopwatch.ElapsedMilliseconds > (1000 + sensor.IntTime))
                             {
@@ -1032,7 +1032,7 @@ namespace AS726x_GUI
                         if (timeoutError)
                             return 4;
 
-                        RegisterTable.UpdateRegisterValueAndTable(0xf8, 0x04, false);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)RegAddrs7261n.INTR_CLEAR, 0x04, false);
                         break;
 
                     case DeviceNames.AS7261:

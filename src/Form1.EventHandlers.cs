@@ -371,8 +371,8 @@ namespace AS726x_GUI
                         {
                             readLedReg = 0;
                         }
-                        myI2C.WriteSingleReg(devID, (byte)0xEA, readLedReg);
-                        RegisterTable.UpdateRegisterValueAndTable((byte)0xEA, readLedReg, false);
+                        myI2C.WriteSingleReg(devID, (byte)RegAddrs7261n.LED_ON, readLedReg);
+                        RegisterTable.UpdateRegisterValueAndTable((byte)RegAddrs7261n.LED_ON, readLedReg, false);
                         break;
                     case DeviceNames.AS7261:
 
@@ -978,19 +978,19 @@ namespace AS726x_GUI
                     myI2C.WriteSingleReg(devID, (byte)0x70, 0x8A);
                     myI2C.WriteSingleReg(devID, (byte)0x71, 0x02);
                     myI2C.WriteSingleReg(devID, (byte)0xB0, 0x02);
-                    myI2C.WriteSingleReg(devID, (byte)0xB9, 0x03);
-                    myI2C.WriteSingleReg(devID, (byte)0xD9, 0x01);
+                    myI2C.WriteSingleReg(devID, (byte)RegAddrs7261n.GAIN_IDRV, 0x03);
+                    myI2C.WriteSingleReg(devID, (byte)RegAddrs7261n.ATIME, 0x01);
                     myI2C.WriteSingleReg(devID, (byte)0xfa, 0x01);
                     myI2C.WriteSingleReg(devID, (byte)0xf9, 0x04);
                     myI2C.WriteSingleReg(devID, (byte)0x22, 0x0a);
-                    myI2C.WriteSingleReg(devID, (byte)0xDB, 0x80);
-                    myI2C.WriteSingleReg(devID, (byte)0xf8, 0x04);
+                    myI2C.WriteSingleReg(devID, (byte)RegAddrs7261n.BANK, 0x80);
+                    myI2C.WriteSingleReg(devID, (byte)RegAddrs7261n.INTR_CLEAR, 0x04);
                     myI2C.WriteSingleReg(devID, (byte)0xfa, 0x03);
                     byte value;
                     do
                     {
                         // busy wait for Conversion complete
-                        myI2C.ReadSingleReg(devID, (byte)0xf8, out value);
+                        myI2C.ReadSingleReg(devID, (byte)RegAddrs7261n.INTR_CLEAR, out value);
                     } while (value != 0x04);
                     myI2C.WriteSingleReg(devID, (byte)0xfa, 0x83);
                     byte[] bArray;
