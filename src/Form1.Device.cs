@@ -512,7 +512,7 @@ namespace AS726x_GUI
 
                     case DeviceNames.AS7261:
                         RegAddrs7261 regAddr7261 = RegAddrs7261.CONTROL_SETUP;
-                        tempRegister = (byte)virtualRegister.Read((byte)regAddr7261);
+                        tempRegister = virtualRegister.Read((byte)regAddr7261);
                         tempRegister = (byte)(tempRegister & 0xf3);
                         tempRegister = (byte)(tempRegister + (bankNum << 2));
                         virtualRegister.Write((byte)regAddr7261, tempRegister);
@@ -521,7 +521,7 @@ namespace AS726x_GUI
 
                     case DeviceNames.AS7262:
                         RegAddrs7262 regAddr7262 = RegAddrs7262.CONTROL_SETUP;
-                        tempRegister = (byte)virtualRegister.Read((byte)regAddr7262);
+                        tempRegister = virtualRegister.Read((byte)regAddr7262);
                         tempRegister = (byte)(tempRegister & 0xf3);
                         tempRegister = (byte)(tempRegister + (bankNum << 2));
                         virtualRegister.Write((byte)regAddr7262, tempRegister);
@@ -530,7 +530,7 @@ namespace AS726x_GUI
 
                     case DeviceNames.AS7263:
                         RegAddrs7263 regAddr7263 = RegAddrs7263.CONTROL_SETUP;
-                        tempRegister = (byte)virtualRegister.Read((byte)regAddr7263);
+                        tempRegister = virtualRegister.Read((byte)regAddr7263);
                         tempRegister = (byte)(tempRegister & 0xf3);
                         tempRegister = (byte)(tempRegister + (bankNum << 2));
                         virtualRegister.Write((byte)regAddr7263, tempRegister);
@@ -831,7 +831,7 @@ namespace AS726x_GUI
 
                     case DeviceNames.AS7261:
                         RegAddrs7261 regAddr7261 = RegAddrs7261.CONTROL_SETUP;
-                        reg = (byte)virtualRegister.Read((byte)regAddr7261);
+                        reg = virtualRegister.Read((byte)regAddr7261);
                         reg = (byte)(reg & 0xCF);
                         reg = (byte)(reg + (gain << 4));
                         virtualRegister.Write((byte)regAddr7261, reg);
@@ -840,7 +840,7 @@ namespace AS726x_GUI
 
                     case DeviceNames.AS7262:
                         RegAddrs7262 regAddr7262 = RegAddrs7262.CONTROL_SETUP;
-                        reg = (byte)virtualRegister.Read((byte)regAddr7262);
+                        reg = virtualRegister.Read((byte)regAddr7262);
                         reg = (byte)(reg & 0xCF);
                         reg = (byte)(reg + (gain << 4));
                         virtualRegister.Write((byte)regAddr7262, reg);
@@ -849,7 +849,7 @@ namespace AS726x_GUI
 
                     case DeviceNames.AS7263:
                         RegAddrs7263 regAddr7263 = RegAddrs7263.CONTROL_SETUP;
-                        reg = (byte)virtualRegister.Read((byte)regAddr7263);
+                        reg = virtualRegister.Read((byte)regAddr7263);
                         reg = (byte)(reg & 0xCF);
                         reg = (byte)(reg + (gain << 4));
                         virtualRegister.Write((byte)regAddr7263, reg);
@@ -891,7 +891,7 @@ namespace AS726x_GUI
                     case DeviceNames.AS7264N:
                         RegAddrs7261n regAddrAs7261n = RegAddrs7261n.GAIN_IDRV;
                         myI2C.ReadSingleReg(devAddr, (byte)regAddrAs7261n, out temp);
-                        gain = (byte)(gain + (byte)((temp & 0x03)));
+                        gain = (byte)(gain + (temp & 0x03));
                         RegisterTable.UpdateRegisterValueAndTable((byte)regAddrAs7261n, temp, false);
                         break;
 
@@ -899,7 +899,7 @@ namespace AS726x_GUI
                     case DeviceNames.AS7262:
                     case DeviceNames.AS7263:
                         RegAddrs7261 regAddr7261 = RegAddrs7261.CONTROL_SETUP;
-                        temp = (byte)virtualRegister.Read((byte)regAddr7261);
+                        temp = virtualRegister.Read((byte)regAddr7261);
                         RegisterTable.UpdateRegisterValueAndTable((byte)regAddr7261, temp, false);
                         temp = (byte)(temp & 0x30);
                         gain = (byte)(temp >> 4);
@@ -953,29 +953,29 @@ namespace AS726x_GUI
 
                     case DeviceNames.AS7261:
                         ledControlReg = (byte)RegAddrs7261.LED_CONTROL;
-                        reg = (byte)virtualRegister.Read((byte)ledControlReg);
+                        reg = virtualRegister.Read(ledControlReg);
                         reg &= 0xcf;
                         reg += (byte)(current << 4);
-                        virtualRegister.Write((byte)ledControlReg, reg);
-                        RegisterTable.UpdateRegisterValueAndTable((byte)ledControlReg, reg, false);
+                        virtualRegister.Write(ledControlReg, reg);
+                        RegisterTable.UpdateRegisterValueAndTable(ledControlReg, reg, false);
                         break;
 
                     case DeviceNames.AS7262:
                         ledControlReg = (byte)RegAddrs7262.LED_CONTROL;
-                        reg = (byte)virtualRegister.Read((byte)ledControlReg);
+                        reg = virtualRegister.Read(ledControlReg);
                         reg &= 0xcf;
                         reg += (byte)(current << 4);
-                        virtualRegister.Write((byte)ledControlReg, reg);
-                        RegisterTable.UpdateRegisterValueAndTable((byte)ledControlReg, reg, false);
+                        virtualRegister.Write(ledControlReg, reg);
+                        RegisterTable.UpdateRegisterValueAndTable(ledControlReg, reg, false);
                         break;
 
                     case DeviceNames.AS7263:
                         ledControlReg = (byte)RegAddrs7263.LED_CONTROL;
-                        reg = (byte)virtualRegister.Read((byte)ledControlReg);
+                        reg = virtualRegister.Read(ledControlReg);
                         reg &= 0xcf;
                         reg += (byte)(current << 4);
-                        virtualRegister.Write((byte)ledControlReg, reg);
-                        RegisterTable.UpdateRegisterValueAndTable((byte)ledControlReg, reg, false);
+                        virtualRegister.Write(ledControlReg, reg);
+                        RegisterTable.UpdateRegisterValueAndTable(ledControlReg, reg, false);
                         break;
                 }
             }

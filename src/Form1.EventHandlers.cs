@@ -592,7 +592,7 @@ namespace AS726x_GUI
                             if (val > 0)
                                 val--;
 
-                            hScrIntTime.Value = (int)val;
+                            hScrIntTime.Value = val;
                             nudIntTime.Value = (decimal)((hScrIntTime.Value + 1) * 2.8);
                             break;
                     }
@@ -663,7 +663,7 @@ namespace AS726x_GUI
                             if (val > 0)
                                 val--;
 
-                            hScrIntTime.Value = (int)val;
+                            hScrIntTime.Value = val;
                             nudIntTime.Value = (decimal)((hScrIntTime.Value + 1) * 2.8);
                             break;
                     }
@@ -733,7 +733,7 @@ namespace AS726x_GUI
                             if (val > 0)
                                 val--;
 
-                            hScrIntTime.Value = (int)val;
+                            hScrIntTime.Value = val;
                             nudIntTime.Value = (decimal)((hScrIntTime.Value + 1) * 2.8);
                             break;
                     }
@@ -761,7 +761,7 @@ namespace AS726x_GUI
             rbBANK0.Checked = true;
 
             string selectedDevice = cmbDeviceSelect.SelectedItem.ToString();
-            nudIntTime.Maximum = (decimal)714;
+            nudIntTime.Maximum = 714;
             hScrIntTime.Maximum = 263;
 
             if ((selectedDevice.Contains(DeviceNames.AS7261N.ToString())) || (selectedDevice.Contains(DeviceNames.AS7264N.ToString())))
@@ -975,30 +975,30 @@ namespace AS726x_GUI
             {
                 if ((currentDevice == DeviceNames.AS7261N) || (currentDevice == DeviceNames.AS7264N))
                 {
-                    myI2C.WriteSingleReg(devID, (byte)0x70, 0x8A);
-                    myI2C.WriteSingleReg(devID, (byte)0x71, 0x02);
-                    myI2C.WriteSingleReg(devID, (byte)0xB0, 0x02);
+                    myI2C.WriteSingleReg(devID, 0x70, 0x8A);
+                    myI2C.WriteSingleReg(devID, 0x71, 0x02);
+                    myI2C.WriteSingleReg(devID, 0xB0, 0x02);
                     myI2C.WriteSingleReg(devID, (byte)RegAddrs7261n.GAIN_IDRV, 0x03);
                     myI2C.WriteSingleReg(devID, (byte)RegAddrs7261n.ATIME, 0x01);
-                    myI2C.WriteSingleReg(devID, (byte)0xfa, 0x01);
-                    myI2C.WriteSingleReg(devID, (byte)0xf9, 0x04);
-                    myI2C.WriteSingleReg(devID, (byte)0x22, 0x0a);
+                    myI2C.WriteSingleReg(devID, 0xfa, 0x01);
+                    myI2C.WriteSingleReg(devID, 0xf9, 0x04);
+                    myI2C.WriteSingleReg(devID, 0x22, 0x0a);
                     myI2C.WriteSingleReg(devID, (byte)RegAddrs7261n.BANK, 0x80);
                     myI2C.WriteSingleReg(devID, (byte)RegAddrs7261n.INTR_CLEAR, 0x04);
-                    myI2C.WriteSingleReg(devID, (byte)0xfa, 0x03);
+                    myI2C.WriteSingleReg(devID, 0xfa, 0x03);
                     byte value;
                     do
                     {
                         // busy wait for Conversion complete
                         myI2C.ReadSingleReg(devID, (byte)RegAddrs7261n.INTR_CLEAR, out value);
                     } while (value != 0x04);
-                    myI2C.WriteSingleReg(devID, (byte)0xfa, 0x83);
+                    myI2C.WriteSingleReg(devID, 0xfa, 0x83);
                     byte[] bArray;
-                    myI2C.ReadToBuffer(devID, (byte)0xEE, out bArray, (uint)2);
-                    myI2C.ReadToBuffer(devID, (byte)0xDE, out bArray, (uint)2);
-                    myI2C.ReadToBuffer(devID, (byte)0xEC, out bArray, (uint)2);
-                    myI2C.WriteSingleReg(devID, (byte)0xfa, 0x01);
-                    myI2C.WriteSingleReg(devID, (byte)0x73, 0x02);
+                    myI2C.ReadToBuffer(devID, 0xEE, out bArray, 2);
+                    myI2C.ReadToBuffer(devID, 0xDE, out bArray, 2);
+                    myI2C.ReadToBuffer(devID, 0xEC, out bArray, 2);
+                    myI2C.WriteSingleReg(devID, 0xfa, 0x01);
+                    myI2C.WriteSingleReg(devID, 0x73, 0x02);
                 }
 
                 writeStatus("Device init successful");

@@ -30,14 +30,14 @@ namespace AS726x_GUI
                         //Set register with data type info.
                         //3 -> int, 2 -> float, 1 -> byte, 0 -> actual values without calibration
                         // 128 -> Return raw without dark/light offset, without multiplier
-                        myI2C.WriteSingleReg((byte)sensorAddr, 0xFA, 0x83);
+                        myI2C.WriteSingleReg(sensorAddr, 0xFA, 0x83);
                         RegisterTable.UpdateRegisterValueAndTable(0xFA, 0x83, false);
 
                         byte[] nyBytes = new byte[4];
-                        myI2C.ReadToBuffer((byte)sensorAddr, 0xDC, out nyBytes, 4);
+                        myI2C.ReadToBuffer(sensorAddr, 0xDC, out nyBytes, 4);
 
                         byte[] zxBytes = new byte[4];
-                        myI2C.ReadToBuffer((byte)sensorAddr, 0xEC, out zxBytes, 4);
+                        myI2C.ReadToBuffer(sensorAddr, 0xEC, out zxBytes, 4);
                         
                         RegisterTable.UpdateRegisterValueAndTable(0xDC, nyBytes[0], false);
                         RegisterTable.UpdateRegisterValueAndTable(0xDD, nyBytes[1], false);

@@ -419,8 +419,8 @@ namespace AS726x_GUI
                         // Read the values for 1931 x and y
                         if (chk1931x.Checked)
                         {
-                            float x = (float)_tempCurrMeasVal._rawValues[0] / (float)(_tempCurrMeasVal._rawValues[0] + _tempCurrMeasVal._rawValues[1] + _tempCurrMeasVal._rawValues[2]);
-                            float y = (float)_tempCurrMeasVal._rawValues[1] / (float)(_tempCurrMeasVal._rawValues[0] + _tempCurrMeasVal._rawValues[1] + _tempCurrMeasVal._rawValues[2]);
+                            float x = (float)_tempCurrMeasVal._rawValues[0] / (_tempCurrMeasVal._rawValues[0] + _tempCurrMeasVal._rawValues[1] + _tempCurrMeasVal._rawValues[2]);
+                            float y = (float)_tempCurrMeasVal._rawValues[1] / (_tempCurrMeasVal._rawValues[0] + _tempCurrMeasVal._rawValues[1] + _tempCurrMeasVal._rawValues[2]);
 
                             calByte0 = virtualRegister.Read(0x20);
                             calByte1 = virtualRegister.Read(0x21);

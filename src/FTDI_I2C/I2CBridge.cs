@@ -273,8 +273,8 @@ namespace FTDI_I2C
             uint numBytesinQueue = 0;
 
             FTDI_numBytesWr = 0;
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x81); //GPIOH read
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x87); //send answer back immediate
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x81; //GPIOH read
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x87; //send answer back immediate
             //send message to FTDI chip
             ftStatus = myFtdiDevice.Write(FTDI_outBuffer, FTDI_numBytesWr, ref FTDI_numBytesSent);
             if (ftStatus == FT_STATUS.FT_OK)
@@ -371,7 +371,7 @@ namespace FTDI_I2C
         {
             //Verify correct MPSSE functionality using an invalid command check
             FTDI_numBytesWr = 0;
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xaa); //sync transmission is allways started with 0xaa
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0xaa; //sync transmission is allways started with 0xaa
             FT_STATUS syncResult = myFtdiDevice.Write(FTDI_outBuffer, FTDI_numBytesWr, ref FTDI_numBytesSent);
 
             if (syncResult != FT_STATUS.FT_OK)
@@ -405,13 +405,13 @@ namespace FTDI_I2C
             FT_STATUS setupResult;
 
             FTDI_numBytesWr = 0;
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x8a); //disable the clock divide by 5
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x97); //disable adaptive clocking
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x8c); //enable 3 phased data clocking
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x8a; //disable the clock divide by 5
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x97; //disable adaptive clocking
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x8c; //enable 3 phased data clocking
             FTDI_outBuffer[FTDI_numBytesWr++] = 0x9e; //enable drive-zero mode on the lower bits of the low byte (GPIOL) of the I2C port to enable I2C
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x07); //enable 3-phased clock, openDrain on bits DI, DO, SK
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x00); //no drive-zero mode on the high byte
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x85); //ensures that internal loop-back is off
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x07; //enable 3-phased clock, openDrain on bits DI, DO, SK
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x00; //no drive-zero mode on the high byte
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x85; //ensures that internal loop-back is off
             setupResult = myFtdiDevice.Write(FTDI_outBuffer, FTDI_numBytesWr, ref FTDI_numBytesSent);
             if (setupResult != FT_STATUS.FT_OK)
             {
@@ -419,7 +419,7 @@ namespace FTDI_I2C
             }
 
             FTDI_numBytesWr = 0;
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x86); //TCK_DIVISOR
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x86; //TCK_DIVISOR
             FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(divisor & 0xff);
             FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(divisor >> 8);
             setupResult = myFtdiDevice.Write(FTDI_outBuffer, FTDI_numBytesWr, ref FTDI_numBytesSent);
@@ -435,13 +435,13 @@ namespace FTDI_I2C
         private void FTDI_setI2CIdle()
         {
             FTDI_numBytesWr = 0;
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x80); // Command to set directions of lower 8 pins
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xff); // SCL High,SDA High
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x0b); // Set SDA,SCL high, WP disabled by SK at bit ->0000 1011
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x80; // Command to set directions of lower 8 pins
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0xff; // SCL High,SDA High
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x0b; // Set SDA,SCL high, WP disabled by SK at bit ->0000 1011
             // by default enable interrupt to pc (so only one op)
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x82); // Command to set directions of upper 8 pins
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xff); // Enable Bit of GPIOH 4 (gpio1) as output and interrupt pin
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x40); //->0100 0000 GPIOH pins {3..0}: interrupt pin, {5}: tied to gnd (datasheet)
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x82; // Command to set directions of upper 8 pins
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0xff; // Enable Bit of GPIOH 4 (gpio1) as output and interrupt pin
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x40; //->0100 0000 GPIOH pins {3..0}: interrupt pin, {5}: tied to gnd (datasheet)
             FT_STATUS syncResult = myFtdiDevice.Write(FTDI_outBuffer, FTDI_numBytesWr, ref FTDI_numBytesSent);
             if (syncResult != FT_STATUS.FT_OK)
             {
@@ -455,15 +455,15 @@ namespace FTDI_I2C
             int i;
             for (i = 0; i < 4; i++)
             {
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x80); // raise freq for i2c short phase //set SDA low, SCL high, nWP low
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xfd);
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x0b);
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x80; // raise freq for i2c short phase //set SDA low, SCL high, nWP low
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0xfd;
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x0b;
             }
             for (i = 0; i < 4; i++)
             {
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x80); // raise freq for i2c short phase //set SDA low, SCL low, nWP low
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xfc);
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x0b);
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x80; // raise freq for i2c short phase //set SDA low, SCL low, nWP low
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0xfc;
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x0b;
             }
             FT_STATUS syncResult = myFtdiDevice.Write(FTDI_outBuffer, FTDI_numBytesWr, ref FTDI_numBytesSent);
             if (syncResult != FT_STATUS.FT_OK)
@@ -478,21 +478,21 @@ namespace FTDI_I2C
             int i;
             for (i = 0; i < 4; i++)
             {
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x80); // raise freq for i2c short phase //set SDA low, SCL low, nWP low
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xfc);
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x0b);
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x80; // raise freq for i2c short phase //set SDA low, SCL low, nWP low
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0xfc;
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x0b;
             }
             for (i = 0; i < 4; i++)
             {
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x80);// raise freq for i2c short phase //set SDA low, SCL high, nWP low
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xfd);
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x0b);
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x80;// raise freq for i2c short phase //set SDA low, SCL high, nWP low
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0xfd;
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x0b;
             }
             for (i = 0; i < 4; i++)
             {
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x80); // raise freq for i2c short phase //set SDA high, SCL high, nWP low
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xff);
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x0b);
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x80; // raise freq for i2c short phase //set SDA high, SCL high, nWP low
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0xff;
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x0b;
             }
             FT_STATUS syncResult = myFtdiDevice.Write(FTDI_outBuffer, FTDI_numBytesWr, ref FTDI_numBytesSent);
             if (syncResult != FT_STATUS.FT_OK)
@@ -505,23 +505,23 @@ namespace FTDI_I2C
         {
             rxData = 0xff;
             FTDI_numBytesWr = 0;
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x20); //CLOCK_BYTES_IN
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x00);
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x00);
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x13); //CLOCK_BITS_OUT for the ack/nak bit
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x00); //bit length
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x20; //CLOCK_BYTES_IN
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x00;
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x00;
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x13; //CLOCK_BITS_OUT for the ack/nak bit
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x00; //bit length
             if (sendAck)
             {
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x00);
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x00;
             }
             else
             {
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x80);
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x80;
             }
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x80); //set SDA high, SCL low, nWP low(off)
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xfe);
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x0b);
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x87); //SEND_IMMEDIATE
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x80; //set SDA high, SCL low, nWP low(off)
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0xfe;
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x0b;
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x87; //SEND_IMMEDIATE
             FT_STATUS readerResult = myFtdiDevice.Write(FTDI_outBuffer, FTDI_numBytesWr, ref FTDI_numBytesSent);
 
             if (readerResult != FT_STATUS.FT_OK)
@@ -544,16 +544,16 @@ namespace FTDI_I2C
         private void FTDI_sendByte(byte dataSend)
         {
             FTDI_numBytesWr = 0;
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x11); //BYTE_DATA_OUT
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x00);
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x00);
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x11; //BYTE_DATA_OUT
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x00;
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x00;
             FTDI_outBuffer[FTDI_numBytesWr++] = dataSend; //byte to be sent
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x80);
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xfe); //set SDA high, SCL low, nWP low(off)
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x0b);
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x22); //clock one bit in (ack bit)
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x00);
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x87); //SEND_IMMEDIATE immediately send back data
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x80;
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0xfe; //set SDA high, SCL low, nWP low(off)
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x0b;
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x22; //clock one bit in (ack bit)
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x00;
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x87; //SEND_IMMEDIATE immediately send back data
             FT_STATUS writeResult = myFtdiDevice.Write(FTDI_outBuffer, FTDI_numBytesWr, ref FTDI_numBytesSent);
 
             if (writeResult != FT_STATUS.FT_OK)
@@ -596,35 +596,35 @@ namespace FTDI_I2C
             int i;
             for (i = 0; i < 4; i++)
             {
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x80); //set SDA high, SCL high, nWP low(off)
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xff);
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x0b);
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x80; //set SDA high, SCL high, nWP low(off)
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0xff;
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x0b;
             }
 
             for (i = 0; i < 4; i++)
             {
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x80); //set SDA low, SCL high, nWP low
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xfd);
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x0b);
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x80; //set SDA low, SCL high, nWP low
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0xfd;
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x0b;
             }
 
             for (i = 0; i < 4; i++)
             {
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x80); //set SDA low, SCL low, nWP low
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xfc);
-                FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x0b);
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x80; //set SDA low, SCL low, nWP low
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0xfc;
+                FTDI_outBuffer[FTDI_numBytesWr++] = 0x0b;
             }
 
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x11); //BYTE_DATA_OUT
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x00);
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x00);
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x11; //BYTE_DATA_OUT
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x00;
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x00;
             FTDI_outBuffer[FTDI_numBytesWr++] = addrWithRW; //address with rw bit sent out
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x80);
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0xfe); //set SDA high, SCL low, nWP low(off)
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x0b);
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x22); //clock one bit in (ack bit)
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x00);
-            FTDI_outBuffer[FTDI_numBytesWr++] = (byte)(0x87); //SEND_IMMEDIATE immediately send back data
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x80;
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0xfe; //set SDA high, SCL low, nWP low(off)
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x0b;
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x22; //clock one bit in (ack bit)
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x00;
+            FTDI_outBuffer[FTDI_numBytesWr++] = 0x87; //SEND_IMMEDIATE immediately send back data
             sendResult = myFtdiDevice.Write(FTDI_outBuffer, FTDI_numBytesWr, ref FTDI_numBytesSent);
 
             if (sendResult != FT_STATUS.FT_OK)
