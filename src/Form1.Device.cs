@@ -74,7 +74,6 @@ namespace AS726x_GUI
 
         private void btnDevInit_Click(object sender, EventArgs e)
         {
-            byte errCnt = 0;
             int statusStart = rtbStatus.Text.Length;
             writeStatus("Device initialization started");
 
@@ -991,7 +990,6 @@ namespace AS726x_GUI
         private byte measure(bool clearDataReady = false)
         {
             byte result;
-            byte temp;
             byte errorCount = 0x00;
             byte intAddr = ReadMainDevID();
             Stopwatch stopwatch = new Stopwatch();
@@ -1040,7 +1038,7 @@ namespace AS726x_GUI
                     case DeviceNames.AS7263:
                         if (rbBANK3.Checked)
                         {
-                            temp = (byte)(IsDataReady()? 0x01: 0x00);
+                            IsDataReady();
                             Set1Shot();
                         }
                         stopwatch.Start();

@@ -185,9 +185,7 @@ namespace AS726x_iSPI_GUI {
       public string FwVersion {
          get
          {
-            string returnVal = "";
-            returnVal += _fwMajor.ToString("D") + "." + _fwMinor.ToString("D") + "." + _fwSub.ToString("D");
-            return returnVal;
+            return _fwMajor.ToString("D") + "." + _fwMinor.ToString("D") + "." + _fwSub.ToString("D");
          }
       }
 
