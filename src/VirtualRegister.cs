@@ -4,7 +4,7 @@ namespace AS726x_GUI
 {
     public class VirtualRegister
     {
-        ///<summary>instance of the I2C object from the FT_I2C.cs file</summary>
+        ///<summary>instance of the I2C object from the I2CBridge.cs file</summary>
         private static FTDI_I2C.I2CBridge m_I2c;
 
         ///<summary>status register address for all AS72xx devices, reads only</summary>
